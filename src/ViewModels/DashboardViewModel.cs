@@ -1,0 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace SyreLia.ViewModels;
+
+public partial class DashboardViewModel : ObservableObject { }
