@@ -108,6 +108,7 @@ public class App : Avalonia.Application
         services.AddTransient<MovementsView>();
         services.AddTransient<MovementsViewModel>();
         services.AddTransient<AnalyticsView>();
+        services.AddTransient<AnalyticsViewModel>();
         services.AddSingleton<UnitStockService>();
 
         // Services is only built inside this branch, and StartupAsync, ShowPos and ShowLoginAsync

@@ -15,3 +15,5 @@ public enum CashMovementType
     Sale = 4,
     Closing = 5
 }
+
+public record MovementTypeOption(string Label, CashMovementType? Value);

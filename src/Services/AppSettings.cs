@@ -10,4 +10,6 @@ public class AppSettings
     public string LastBusiness { get; set; } = string.Empty;
     public string LastEmployee { get; set; } = string.Empty;
     public string LastEmail { get; set; } = string.Empty;
+    public string? RefreshToken { get; set; }
+    public bool IsEmployee { get; set; }
 }

@@ -8,7 +8,6 @@ using NetSparkleUpdater.Events;
 using NetSparkleUpdater.Interfaces;
 using NetSparkleUpdater.SignatureVerifiers;
 using SyreLia.Services;
-using SyreLia.Utility;
 
 namespace SyreLia.Services;
 

@@ -67,7 +67,7 @@ public partial class EmployeesViewModel : ObservableObject
         _session = session;
         // Manager rights come only from an employee session whose type is Manager; any other
         // session uses the plain employee routes.
-        IsManager = _session.IsEmployee && _session.EmployeeSession?.Type == Models.EmployeeType.Manager;
+        IsManager = _session.IsEmployee && _session.EmployeeSession?.Type == EmployeeType.Manager;
 
         _ = LoadAsync();
     }

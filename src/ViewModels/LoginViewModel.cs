@@ -186,13 +186,13 @@ public partial class LoginViewModel : ObservableObject
             // half-open session remains.
             switch (_session.EmployeeSession?.Type)
             {
-                case EmployeeType.pos:
+                case EmployeeType.Regular:
                     // Point-of-sale staff go to the till instead of the navigation stack.
                     App.ShowPos();
                     break;
 
-                case EmployeeType.database:
-                case EmployeeType.superUser:
+                case EmployeeType.Manager:
+                case EmployeeType.FinanceClerk:
                     var dashboard = new DashboardPage
                     {
                         DataContext = _services.GetRequiredService<MainViewModel>()

@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using NetSparkleUpdater;
 using SyreLia.Enums;
 using SyreLia.Models;
-using SyreLia.Interfaces;
 using SyreLia.Services;
 using SyreLia.Views;
 using System;

@@ -125,7 +125,7 @@ public partial class POSViewModel : ObservableObject
 
             if (response.IsSuccessStatusCode)
             {
-                var body = await response.Content.ReadFromJsonAsync<EmployeeResponse>();
+                var body = await response.Content.ReadFromJsonAsync<Employee>();
 
                 // update UI + session-scoped employee identity for subsequent sale calls
                 LoggedInEmployee = username.Trim();

@@ -8,10 +8,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using SyreLia.Api;
 using SyreLia.Constants;
 using SyreLia.Enums;
-using SyreLia.Exports;
 using SyreLia.Models;
 using SyreLia.Services;
 
@@ -21,16 +19,16 @@ public partial class ReportsViewModel : ObservableObject
 {
     // ✅ UI bindings (date only)
     [ObservableProperty]
-    private DateTimeOffset? from;
+    private DateTimeOffset? fromDate;
 
     [ObservableProperty]
-    private DateTimeOffset? to;
+    private DateTimeOffset? toDate;
 
     // Payment type filter (option list)
-    public ObservableCollection<FilterOption<PaymentType?>> PaymentTypes { get; } = [];
+    public ObservableCollection<FilterOption<PaymentType?>> PaymentMethods { get; } = [];
 
     [ObservableProperty]
-    private FilterOption<PaymentType?>? selectedPaymentType;
+    private FilterOption<PaymentType?>? selectedPaymentMethod;
 
     // Employee filter
     public ObservableCollection<FilterOption<long?>> Employees { get; } = [];
@@ -57,148 +55,226 @@ public partial class ReportsViewModel : ObservableObject
     public bool ShowBills => !ShowItems;
 
     [ObservableProperty]
-    private bool loading;
+    private bool isBusy;
 
     [ObservableProperty]
-    private string? error;
+    private string? errorMessage;
 
     // Results
     public ObservableCollection<SalesReportRowDto> Rows { get; } = [];
 
     public ObservableCollection<SalesReportBillDto> Bills { get; } = [];
 
+    // Totals, as the server sends them
+    [ObservableProperty]
+    private int billCount;
+
+    [ObservableProperty]
+    private decimal grossTotal;
+
+    [ObservableProperty]
+    private decimal discountTotal;
+
+    [ObservableProperty]
+    private decimal netTotal;
+
     [RelayCommand]
-    public void Reset ()
+    public void Clear ()
     {
-        To = null;
-        From = null;
-        SelectedPaymentType = PaymentTypes?.FirstOrDefault();
+        ToDate = null;
+        FromDate = null;
+        SelectedPaymentMethod = PaymentMethods?.FirstOrDefault();
     }
     [RelayCommand]
     public async Task Generate ()
     { // ✅ Fix local time
         // Both dates are truncated to midnight so the pickers hold only the day and the time part
         // is never sent.
-        if (From is not null) {
-            From = From.Value.Date; // 00:00
+        if (FromDate is not null) {
+            FromDate = FromDate.Value.Date; // 00:00
         }
 
-        if (To is not null) {
-            To = To.Value.Date; // 00:00
+        if (ToDate is not null) {
+            ToDate = ToDate.Value.Date; // 00:00
         }
 
-        Error = null;
-        Loading = true;
+        ErrorMessage = null;
+        IsBusy = true;
 
-        // Rows is cleared before the call, so a failed request leaves an empty grid with Error
-        // set.
+        // Rows, Bills and the totals are cleared before the call, so a failed request leaves an
+        // empty grid with ErrorMessage set.
         Rows.Clear();
-        IEnumerable<SalesReportRowDto> result;
+        Bills.Clear();
+        BillCount = 0;
+        GrossTotal = DiscountTotal = NetTotal = 0;
+        SalesReportDto? result;
         try
         {
-            // ShowItems picks per-item rows over per-bill rows; results always go to Rows, never
-            // Bills.
-            result = await _api.GetSalesReportAsync(ShowItems, BuildFilter());
+            result = await _reports.GetSalesReportAsync(BuildFilter());
         } catch (Exception ex) {
-            Error = ex.Message;
-            Loading = false;
+            ErrorMessage = ex.Message;
+            IsBusy = false;
             return;
         }
 
-        if (result.Any())
+        // ShowItems picks per-item rows (Rows) over per-bill rows (Bills).
+        if (result is not null)
         {
-            foreach (var r in result)
+            if (ShowItems)
             {
-                Rows.Add(r);
+                foreach (var r in result.Rows ?? [])
+                {
+                    Rows.Add(r);
+                }
+            } else
+            {
+                foreach (var b in result.Bills ?? [])
+                {
+                    Bills.Add(b);
+                }
             }
-        } else
-        {
-            Error = null;
+
+            BillCount = result.BillCount;
+            GrossTotal = result.TotalGross;
+            DiscountTotal = result.TotalDiscount;
+            NetTotal = result.TotalNet;
         }
 
-        Loading = false;
+        IsBusy = false;
     }
 
 
-    private readonly IServiceProvider _parentService;
-    private readonly ILocalReportsApi _api;
+    private readonly ReportsService _reports;
+    private readonly LookupService _lookup;
+    private readonly SessionService _session;
 
-    public ReportsViewModel (IApiService api, IServiceProvider parentService,
-        IAppConfigService appConfigService)
+    public ReportsViewModel (ReportsService reports, LookupService lookup, SessionService session)
     {
-        _api = new LocalReportsApi(api);
-
-        _parentService = parentService;
-
-        var employees = parentService.GetRequiredService<Session>().CurrentWorkspace?.Employees;
-        var units = parentService.GetRequiredService<Session>().CurrentWorkspace?.Units;
+        _reports = reports;
+        _lookup = lookup;
+        _session = session;
 
         // The first option of each list has a null value, meaning no filter on that field.
-        PaymentTypes =
+        PaymentMethods =
         [
-            new FilterOption<PaymentType?>(null, "Todos"),
-            new FilterOption<PaymentType?>(PaymentType.Cash, nameof(PaymentType.Cash)),
-            new FilterOption<PaymentType?>(PaymentType.Card, nameof(PaymentType.Card))
+            new FilterOption<PaymentType?>("Të gjitha", null),
+            new FilterOption<PaymentType?>(LabelService.GetPaymentType(PaymentType.Cash), PaymentType.Cash),
+            new FilterOption<PaymentType?>(LabelService.GetPaymentType(PaymentType.Card), PaymentType.Card)
         ];
-        SelectedPaymentType = PaymentTypes.First();
+        SelectedPaymentMethod = PaymentMethods.First();
 
         Employees =
         [
-            new FilterOption<long?>(null, "Todos"),
+            new FilterOption<long?>("Të gjithë", null),
         ];
-
-        if (employees is not null)
-        {
-            foreach (var e in employees) {
-                Employees.Add(new FilterOption<long?>(e.Id, $"{e.FirstName} {e.LastName}"));
-            }
-        }
 
         SelectedEmployee = Employees.First();
 
         Units =
         [
-            new FilterOption<long?>(null, "Todas"),
+            new FilterOption<long?>("Të gjitha", null),
         ];
 
-        if (units is not null)
-        {
-            foreach (var u in units) {
-                Units.Add(new FilterOption<long?>(u.Id, u.Name));
-            }
-        }
-
         SelectedUnit = Units.First();
+
+        // The first page of each list; the view asks for the next ones as its combo boxes scroll.
+        _ = LoadEmployeesPageAsync();
+        _ = LoadUnitsPageAsync();
     }
 
-    private bool BuildFilter ()
+    /// <summary>Server page size: a shorter page is the last one.</summary>
+    private const int PageSize = 50;
+
+    private int _employeesPage;
+    private bool _employeesLoading;
+    private bool _employeesDone;
+
+    private int _unitsPage;
+    private bool _unitsLoading;
+    private bool _unitsDone;
+
+    /// <summary>
+    /// Appends the next employees page. Called on every scroll, so calls while a load runs, and
+    /// after the last page, are ignored.
+    /// </summary>
+    public async Task LoadEmployeesPageAsync ()
     {
-        string? paymentType;
+        if (_employeesLoading || _employeesDone)
+            return;
+
+        _employeesLoading = true;
+        try
+        {
+            var employees = await _lookup.GetEmployeesAsync(_employeesPage + 1);
+            _employeesPage++;
+            foreach (var e in employees) {
+                Employees.Add(new FilterOption<long?>(e.Username, e.Id));
+            }
+            _employeesDone = employees.Count < PageSize;
+        } catch (Exception ex) {
+            Logger.Error(ex.Message);
+        } finally {
+            _employeesLoading = false;
+        }
+    }
+
+    /// <summary>Appends the next units page, as LoadEmployeesPageAsync does.</summary>
+    public async Task LoadUnitsPageAsync ()
+    {
+        if (_unitsLoading || _unitsDone)
+            return;
+
+        _unitsLoading = true;
+        try
+        {
+            var units = await _lookup.GetUnitsAsync(_unitsPage + 1);
+            _unitsPage++;
+            foreach (var u in units) {
+                Units.Add(new FilterOption<long?>(u.Name, u.Id));
+            }
+            _unitsDone = units.Count < PageSize;
+        } catch (Exception ex) {
+            Logger.Error(ex.Message);
+        } finally {
+            _unitsLoading = false;
+        }
+    }
+
+    private SalesReportBody BuildFilter ()
+    {
+        PaymentType? paymentType;
         long? employeeId;
         long? billUnitId;
 
-        paymentType = SelectedPaymentType?.Value?.ToString();
+        paymentType = SelectedPaymentMethod?.Value;
         employeeId = SelectedEmployee?.Value;
         billUnitId = SelectedUnit?.Value;
 
 
         // An inverted range is collapsed to the single day of To, so 10th to 5th becomes 5th to
         // 5th.
-        if (From.HasValue && To.HasValue && From.Value.Date > To.Value.Date) {
-            From = To;
+        if (FromDate.HasValue && ToDate.HasValue && FromDate.Value.Date > ToDate.Value.Date) {
+            FromDate = ToDate;
         }
 
-        var dateFrom = From.HasValue
-            ? DateTime.SpecifyKind(From.Value.Date, DateTimeKind.Local)
-            : (DateTime?)null;
+        var dateFrom = FromDate.HasValue
+            ? DateOnly.FromDateTime(FromDate.Value.Date)
+            : (DateOnly?)null;
 
-        // The end date is made inclusive: the 5th becomes the 5th at 23:59:59.9999999, one tick
-        // before the next midnight.
-        var dateTo = To.HasValue
-            ? DateTime.SpecifyKind(To.Value.Date.AddDays(1).AddTicks(-1), DateTimeKind.Local)
-            : (DateTime?)null;
+        var dateTo = ToDate.HasValue
+            ? DateOnly.FromDateTime(ToDate.Value.Date)
+            : (DateOnly?)null;
 
-        return true;
+        return new SalesReportBody
+        {
+            From = dateFrom,
+            To = dateTo,
+            PaymentType = paymentType,
+            EmployeeId = employeeId,
+            UnitId = billUnitId,
+            OnlyDiscounted = OnlyDiscounted,
+            ShowItems = ShowItems
+        };
     }
 }
 

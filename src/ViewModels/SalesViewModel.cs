@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using SyreLia.Enums;
 using SyreLia.Models;
 using SyreLia.Services;
 using SyreLia.Views;
@@ -245,7 +246,7 @@ public partial class SalesViewModel : ObservableObject
                     number.ToString(),
                     item.Sale.Quantity.ToString(),
                     item.Sale.CreatedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
-                    item.PaymentType == PaymentType.InHand ? "Para ne dorë" : "Përmes Bankes",
+                    item.PaymentType == PaymentType.Cash ? "Para ne dorë" : "Përmes Bankes",
                     item.ClientName,                  
                     ..data.ProductColumns.Select(c =>
                         product?.Data.GetValueOrDefault(c)?.ToString() ?? string.Empty)

@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Microsoft.Extensions.DependencyInjection;
 using SyreLia.ViewModels;
-using System;
 
 namespace SyreLia.Views;
 
@@ -10,10 +8,12 @@ public partial class EmployeeLoginWindow : Window
 {
     private readonly POSViewModel _vm;
 
-    public EmployeeLoginWindow(IServiceProvider provider)
+    // Takes the POS window's own view model, so the identified employee lands on that instance
+    // (POSViewModel is transient: resolving one here would log in a copy nobody reads).
+    public EmployeeLoginWindow(POSViewModel vm)
     {
         InitializeComponent();
-        _vm = provider.GetRequiredService<POSViewModel>();
+        _vm = vm;
         // Focus is deferred to Opened, when the box is shown.
         Opened += (_, _) => UsernameBox.Focus();
     }

@@ -21,8 +21,8 @@ public partial class NewPaySlipDialog : UserControl
     /// or cancelled, with true after a successful save and false on cancel.
     /// </summary>
     private TaskCompletionSource<bool>? _tcs;
-    private readonly ObservableCollection<ClientSearchDto> _clients = new();
-    private ClientSearchDto? _selectedClient;
+    private readonly ObservableCollection<ClientDto> _clients = new();
+    private ClientDto? _selectedClient;
     private ClientDto? _editingClient;
     private bool _isSaving;
     private ObservableCollection<POSCartLine>? _cart;
@@ -140,7 +140,7 @@ public partial class NewPaySlipDialog : UserControl
             );
 
             var result = await response.Content
-                .ReadFromJsonAsync<List<ClientSearchDto>>();
+                .ReadFromJsonAsync<List<ClientDto>>();
 
             if (result?.Count > 0)
             {
@@ -299,7 +299,7 @@ public partial class NewPaySlipDialog : UserControl
             {
                 CodeOrBarcode = p.Code??p.BarCode,
                 Name = p.Name,
-                Price = p.LineTotal,
+                Price = (decimal)p.LineTotal,
             }).ToList(),
             OrderDate = orderDate,
             ExpectedFinishDate = expectedDate,
@@ -320,7 +320,7 @@ public partial class NewPaySlipDialog : UserControl
 
         else
         {
-            payload.NewClient = new NewClientBody
+            payload.NewClient = new ClientDto
             {
                 Name = NameBox.Text,
                 Country = CountryBox.Text,
@@ -386,7 +386,7 @@ public partial class NewPaySlipDialog : UserControl
             // Printing waits for the user's printer choice before the dialog closes. A missing
             // response body skips printing, but the dialog still closes as saved.
             var created = await response.Content
-                        .ReadFromJsonAsync<CreatedPaySlipResponse>();
+                        .ReadFromJsonAsync<PaySlipDto>();
 
             if (created != null && TopLevel.GetTopLevel(this) is POSWindow window)
                 await PrintAsync(window, host, created.Id);

@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SyreLia.Data;
 using SyreLia.Models;
 using SyreLia.Services;
 using Avalonia.Controls;

@@ -330,7 +330,7 @@ public partial class POSWindow : Window, IDialogHost
 
     private async void OnEmployeeLoginClick(object? sender, RoutedEventArgs e)
     {
-        var window = new EmployeeLoginWindow(_provider);
+        var window = new EmployeeLoginWindow(_vm);
         await window.ShowDialog(this);
     }
 

@@ -4,15 +4,21 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using SyreLia.Enums;
 using SyreLia.Models;
+using SyreLia.Services;
 
 namespace SyreLia.Views;
 
 public partial class ReportsView : UserControl
 {
+    private ComboBox EmployeeComboBox = null!;
+    private ComboBox UnitComboBox = null!;
+
     /// <summary>
     /// Builds the view in code; the NameScope is attached last so both registered combo boxes
     /// resolve by name.
@@ -163,11 +169,13 @@ public partial class ReportsView : UserControl
         var employeeComboBox = FilterComboBox(190, "Employees", "Punonjësi", "SelectedEmployee");
         employeeComboBox.Name = "EmployeeComboBox";
         nameScope.Register("EmployeeComboBox", employeeComboBox);
+        EmployeeComboBox = employeeComboBox;
         filters.Children.Add(employeeComboBox);
 
         var unitComboBox = FilterComboBox(190, "Units", "Njësia", "SelectedUnit");
         unitComboBox.Name = "UnitComboBox";
         nameScope.Register("UnitComboBox", unitComboBox);
+        UnitComboBox = unitComboBox;
         filters.Children.Add(unitComboBox);
 
         filters.Children.Add(FilterCheckBox("Vetëm me zbritje", "OnlyDiscounted"));
@@ -306,5 +314,88 @@ public partial class ReportsView : UserControl
 
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
+    }
+
+    private static readonly IValueConverter PaymentTypeText =
+        new FuncValueConverter<PaymentType, string>(LabelService.GetPaymentType);
+
+    /// <summary>One row of the sold items list (SalesReportRowDto), in the columns of its header.</summary>
+    private static Control BuildSalesRowTemplate()
+    {
+        var grid = new Grid
+        {
+            Margin = new Thickness(14, 10),
+            ColumnDefinitions = new ColumnDefinitions("160,100,160,180,180,100,120,120,140,180,180,130")
+        };
+        grid.Children.Add(CellText("CreatedAtLocal", 0, "{0:dd/MM/yyyy HH:mm}"));
+        grid.Children.Add(CellText("BillId", 1));
+        grid.Children.Add(CellText("ProductCode", 2));
+        grid.Children.Add(CellText("ProductName", 3));
+        grid.Children.Add(CellText("ProductBarCode", 4));
+        grid.Children.Add(CellText("Quantity", 5, "{0:0.###}"));
+        grid.Children.Add(CellText("UnitPrice", 6, "{0:0.00}"));
+        grid.Children.Add(CellText("DiscountPercent", 7, "{0:0.##}"));
+        grid.Children.Add(CellText("PaymentType", 8, converter: PaymentTypeText));
+        grid.Children.Add(CellText("EmployeeName", 9));
+        grid.Children.Add(CellText("UnitName", 10));
+        grid.Children.Add(CellText("Total", 11, "{0:0.00}", brushKey: "GoldBrush"));
+        return RowBorder(grid);
+    }
+
+    /// <summary>One row of the bills list (SalesReportBillDto), in the columns of its header.</summary>
+    private static Control BuildBillTemplate()
+    {
+        var grid = new Grid
+        {
+            Margin = new Thickness(14, 10),
+            ColumnDefinitions = new ColumnDefinitions("1.5*,0.8*,4*,1.5*,1.5*,1.2*,1.4*,1.2*,1.2*")
+        };
+        grid.Children.Add(CellText("CreatedAtLocal", 0, "{0:dd/MM/yyyy HH:mm}"));
+        grid.Children.Add(CellText("BillId", 1));
+        grid.Children.Add(CellText("ClientName", 2));
+        grid.Children.Add(CellText("EmployeeName", 3));
+        grid.Children.Add(CellText("UnitName", 4));
+        grid.Children.Add(CellText("PaymentType", 5, converter: PaymentTypeText));
+
+        var exported = new CheckBox
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            IsEnabled = false
+        };
+        Grid.SetColumn(exported, 6);
+        exported.Bind(ToggleButton.IsCheckedProperty, new Binding("ExportedToSpreadSheet") { Mode = BindingMode.OneWay });
+        grid.Children.Add(exported);
+
+        grid.Children.Add(CellText("DiscountAmount", 7, "{0:0.00}", centered: true));
+        grid.Children.Add(CellText("Total", 8, "{0:0.00}", centered: true, brushKey: "GoldBrush"));
+        return RowBorder(grid);
+    }
+
+    private static TextBlock CellText(string path, int column, string? format = null,
+        IValueConverter? converter = null, bool centered = false, string brushKey = "TextPrimaryBrush")
+    {
+        var textBlock = new TextBlock
+        {
+            FontSize = 15.5,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        if (centered)
+            textBlock.HorizontalAlignment = HorizontalAlignment.Center;
+        Grid.SetColumn(textBlock, column);
+        textBlock.Bind(TextBlock.ForegroundProperty, textBlock.GetResourceObservable(brushKey));
+        textBlock.Bind(TextBlock.TextProperty, new Binding(path) { StringFormat = format, Converter = converter });
+        return textBlock;
+    }
+
+    private static Border RowBorder(Grid row)
+    {
+        var border = new Border
+        {
+            BorderThickness = new Thickness(0, 0, 0, 1),
+            Child = row
+        };
+        border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("BorderBrush1"));
+        return border;
     }
 }

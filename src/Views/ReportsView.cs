@@ -69,10 +69,11 @@ public partial class ReportsView : UserControl
         if (_employeeScrollViewer != null)
             return;
 
-        // The drop-down's scroll viewer only exists in the visual tree once the popup is shown, so
-        // it is looked up on open rather than in the constructor.
-        _employeeScrollViewer = EmployeeComboBox
-            .GetVisualDescendants()
+        // The drop-down's scroll viewer only exists once the popup is shown, so it is looked up on
+        // open rather than in the constructor. It lives in the popup's own visual tree, not under
+        // the combo box, so it is reached upwards from the items presenter.
+        _employeeScrollViewer = EmployeeComboBox.Presenter?
+            .GetVisualAncestors()
             .OfType<ScrollViewer>()
             .FirstOrDefault();
 
@@ -87,8 +88,8 @@ public partial class ReportsView : UserControl
         if (_unitScrollViewer != null)
             return;
 
-        _unitScrollViewer = UnitComboBox
-            .GetVisualDescendants()
+        _unitScrollViewer = UnitComboBox.Presenter?
+            .GetVisualAncestors()
             .OfType<ScrollViewer>()
             .FirstOrDefault();
 

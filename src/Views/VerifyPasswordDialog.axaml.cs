@@ -20,17 +20,11 @@ namespace SyreLia.Views;
 /// Overlay that asks for the password again. The task from ShowAsync completes with the source on
 /// success and with null on cancel. On errors it stays open so the user can retry.
 /// </summary>
-public class VerifyPasswordDialog : UserControl
+public partial class VerifyPasswordDialog : UserControl
 {
     private TaskCompletionSource<string?>? _tcs;
     private string Source = string.Empty;
     public SessionService Session = null!;
-
-    internal TextBlock MessageText = null!;
-    internal TextBlock ErrorText = null!;
-    internal TextBox PasswordBox = null!;
-    internal Button CancelButton = null!;
-    internal Button VerifyButton = null!;
 
     public VerifyPasswordDialog()
     {
@@ -140,19 +134,5 @@ public class VerifyPasswordDialog : UserControl
     {
         // Enter runs the same path as the Verify button.
         if (e.Key == Key.Enter) OnVerifyClick(sender, e);
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = this.FindNameScope();
-        this.MessageText = nameScope?.Find<TextBlock>("MessageText");
-        this.ErrorText = nameScope?.Find<TextBlock>("ErrorText");
-        this.PasswordBox = nameScope?.Find<TextBox>("PasswordBox");
-        this.CancelButton = nameScope?.Find<Button>("CancelButton");
-        this.VerifyButton = nameScope?.Find<Button>("VerifyButton");
     }
 }
