@@ -6,8 +6,13 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using System.Net.Http.Json;
+using Microsoft.Extensions.DependencyInjection;
+using SyreLia.Services;
 
 [assembly: AvaloniaTestApplication(typeof(SyreLia.Tests.TestApp))]
+// One program, one settings file and one API stand-in serve all tests, one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SyreLia.Tests;
 
@@ -68,6 +73,31 @@ public static class TestApp
             catch (SocketException) when (DateTime.UtcNow < until) { Thread.Sleep(200); }
         }
     }
+
+    /// <summary>
+    /// Signs up a new owner with its own business through the program's SessionService and
+    /// returns that service, signed in.
+    /// </summary>
+    public static async Task<SessionService> SignUpOwnerAsync(string password = "secret12")
+    {
+        var session = App.Services.GetRequiredService<SessionService>();
+        var id = Guid.NewGuid().ToString("N")[..8];
+        await session.SignUp(new SignUpBody
+        {
+            FirstName = "Arta", LastName = "Krasniqi", BusinessName = "Biznesi " + id,
+            Email = $"owner{id}@example.com", Password = password, InvitationCode = "SYRELIA-LOCAL-2025",
+        });
+        return session;
+    }
+
+    /// <summary>
+    /// Sends a request with the session's token, as the program's own calls do; a body goes as JSON.
+    /// </summary>
+    public static Task<HttpResponseMessage> Send(SessionService session, HttpMethod method, string url, object? body = null)
+        => session.FetchWithAuthAsync(() => new HttpRequestMessage(method, url)
+        {
+            Content = body is null ? null : JsonContent.Create(body)
+        });
 
     /// <summary>
     /// Runs the UI thread's jobs until the condition holds, as the running program would.
