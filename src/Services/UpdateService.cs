@@ -23,7 +23,7 @@ public sealed class UpdateService
     /// The environment variable overrides the default feed base, so a test feed can be used without
     /// rebuilding.
     /// </summary>
-    private static readonly string UpdateBaseUrl =
+    private static string UpdateBaseUrl =>
         Environment.GetEnvironmentVariable("SYRELIA_UPDATE_URL")
         ?? "https://api.vendor.example/updates";
 
