@@ -24,7 +24,8 @@ public static class Logger
     {
         LogDirectory = Path.Combine(
                 Environment.GetFolderPath(
-                    Environment.SpecialFolder.MyDocuments
+                    Environment.SpecialFolder.MyDocuments,
+                    Environment.SpecialFolderOption.Create
                 ),
                 "SyreLia",
                 "Logs"
