@@ -98,13 +98,13 @@ public partial class NewClientDialog : UserControl
             // updated by PATCH on its own path.
             string path = _editingClientId == null ? "api/clients" : $"api/clients/{_editingClientId}";
 
-            var request = _editingClientId != null
-                ? new HttpRequestMessage(HttpMethod.Patch, path) { Content = JsonContent.Create(values) }
-                : new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(values) };
+            var method = _editingClientId != null ? HttpMethod.Patch : HttpMethod.Post;
 
             // The dialog stays open on any failure below and the task is left pending, so the user
-            // can retry or cancel.
-            var response = await Session.FetchWithAuthAsync(() => request);
+            // can retry or cancel. The factory builds a fresh message, since a 401 retry cannot
+            // resend one already sent.
+            var response = await Session.FetchWithAuthAsync(() =>
+                new HttpRequestMessage(method, path) { Content = JsonContent.Create(values) });
 
             if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
             {
@@ -116,7 +116,7 @@ public partial class NewClientDialog : UserControl
                     Expiration = TimeSpan.FromSeconds(8)
                 });
                 var error = await response.Content.ReadAsStringAsync();
-                Logger.HttpError(request.Method.ToString(), path, response.StatusCode.ToString(), error);
+                Logger.HttpError(method.ToString(), path, response.StatusCode.ToString(), error);
                 return;
             }
 
@@ -130,7 +130,7 @@ public partial class NewClientDialog : UserControl
                     Expiration = TimeSpan.FromSeconds(8)
                 });
                 var error = await response.Content.ReadAsStringAsync();
-                Logger.HttpError(request.Method.ToString(), path, response.StatusCode.ToString(), error);
+                Logger.HttpError(method.ToString(), path, response.StatusCode.ToString(), error);
                 return;
             }
 
@@ -144,7 +144,7 @@ public partial class NewClientDialog : UserControl
                     Expiration = TimeSpan.FromSeconds(8)
                 });
                 var error = await response.Content.ReadAsStringAsync();
-                Logger.HttpError(request.Method.ToString(), path, response.StatusCode.ToString(), error);
+                Logger.HttpError(method.ToString(), path, response.StatusCode.ToString(), error);
                 return;
             }
 

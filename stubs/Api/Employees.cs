@@ -11,7 +11,7 @@ public static class EmployeeRoutes
     public static object Dto(Store s, EmployeeRec e) => new
     {
         id = e.Id, username = e.Username, type = e.Type, unitId = e.UnitId, createdAt = e.CreatedAt, updatedAt = e.UpdatedAt,
-        name = e.Username, fullName = e.Username, unitName = s.UnitName(e.BusinessId, e.UnitId),
+        unitName = s.UnitName(e.BusinessId, e.UnitId),
     };
 
     static EmployeeRec? Find(Store s, long biz, string username) =>

@@ -9,7 +9,7 @@ public static class ResetCodeRoutes
     static object Dto(Store s, ResetCodeRec r) => new
     {
         id = r.Id, code = r.Code, ownerId = r.BusinessId, unitId = r.UnitId, unitName = s.UnitName(r.BusinessId, r.UnitId),
-        createdAt = r.CreatedAt, updatedAt = r.UpdatedAt, unit = s.UnitName(r.BusinessId, r.UnitId), number = r.Code,
+        createdAt = r.CreatedAt, updatedAt = r.UpdatedAt,
     };
 
     static bool Taken(Store s, ResetCodeRec? self, long biz, long unitId, string code) =>

@@ -22,7 +22,6 @@ public static class UnitRoutes
     public static object Dto(UnitRec u) => new
     {
         id = u.Id, name = u.Name, country = u.Country, city = u.City, createdAt = u.CreatedAt,
-        state = u.Country, createdDate = u.CreatedAt,
     };
 
     static IResult? Validate(UnitBody b)
