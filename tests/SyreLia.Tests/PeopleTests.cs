@@ -12,8 +12,10 @@ using SyreLia.Views;
 namespace SyreLia.Tests;
 
 /// <summary>Clients, units and employees (issue 8), through the view models and MainWindow's dialogs.</summary>
-public class PeopleTests
+public class PeopleTests : IDisposable
 {
+    public void Dispose() => Setup.ForgetTokens();
+
     [AvaloniaFact]
     public async Task Clients_list_pages_by_fifty()
     {
@@ -218,6 +220,10 @@ static class Setup
         await TestApp.WaitFor(() => main.ResetCodeDialog.Session is not null);
         return (main, await TestApp.SignUpOwnerAsync());
     }
+
+    /// <summary>The HOME is shared by all tests: a test that signed in leaves no refresh token behind,
+    /// so the next program starts signed out.</summary>
+    public static void ForgetTokens() => App.Services.GetRequiredService<ITokenStore>().ClearTokens();
 
     public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
