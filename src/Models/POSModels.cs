@@ -82,6 +82,12 @@ public partial class POSCartLine : ObservableObject
                 QuantityError = "Shkruani një numër";
                 return;
             }
+            // The unit of measure decides whether decimals are allowed.
+            if (Constants.QuantityRules.GetError(parsed, Unit) is { } ruleError)
+            {
+                QuantityError = ruleError;
+                return;
+            }
             QuantityError = string.Empty;
             Quantity = parsed;
         }

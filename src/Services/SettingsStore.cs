@@ -7,7 +7,7 @@ namespace SyreLia.Services;
 public static class SettingsStore
 {
     static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "SyreLia", "settings.json");
 
     static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
