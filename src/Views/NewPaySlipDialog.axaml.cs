@@ -107,6 +107,8 @@ public partial class NewPaySlipDialog : UserControl
         _searchCts?.Cancel();
         _searchCts = new CancellationTokenSource();
         var token = _searchCts.Token;
+        // A picked client fills NameBox itself, which must not search and reopen the popup.
+        if (_selectedClient != null) return;
 
         var query = NameBox.Text?.Trim();
 
@@ -220,12 +222,6 @@ public partial class NewPaySlipDialog : UserControl
         PhoneBox.Text = _selectedClient.PhoneNumber;
         UniqueNumberBox.IsEnabled = false;
         UniqueNumberBox.Text = _selectedClient.UniqueNumber;
-
-        ResultsList.IsVisible = false;
-        // Hides the popup border two levels up from the list. This relies on the Border >
-        // ScrollViewer > ItemsControl nesting in the XAML.
-        if (ResultsList.Parent?.Parent is Border border)
-            border.IsVisible = false;
 
         ResultsPopup.IsOpen = false;
         // Clearing the list and resetting the page means a new search starts again from page 1.
@@ -430,6 +426,7 @@ public partial class NewPaySlipDialog : UserControl
 
         _isLoadingPage = false;
         _page = 1;
+        _selectedClient = null;
 
         _tcs?.TrySetResult(result);
 
