@@ -15,11 +15,8 @@ using SyreLia.Views;
 namespace SyreLia.Tests;
 
 /// <summary>Sign-up, sign-in, employee sign-in, session restore, the menu per role, settings and logout.</summary>
-public class AuthTests : IDisposable
+public class AuthTests
 {
-    // The settings file outlives the App, so no test leaves a session for the next start.
-    public void Dispose() => new TokenStore().ClearTokens();
-
     [AvaloniaFact]
     public async Task Sign_up_lands_signed_in_on_the_dashboard_and_reports_an_empty_field_or_a_wrong_code()
     {
@@ -220,14 +217,16 @@ public class AuthTests : IDisposable
         var main = await Auth.StartedAsync();
         var session = await TestApp.SignUpOwnerAsync();
         var menu = App.Services.GetRequiredService<MainViewModel>();
-        await menu.SelectNavItemCommand.ExecuteAsync("pos");
+        // The lifetime is shared by the tests, so windows of earlier tests' programs are left aside.
         var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
-        Assert.Single(desktop.Windows.OfType<POSWindow>());
+        var earlier = desktop.Windows.ToList();
+        await menu.SelectNavItemCommand.ExecuteAsync("pos");
+        var pos = Assert.Single(desktop.Windows.Except(earlier).OfType<POSWindow>());
 
         await menu.HandleLogoutCommand.ExecuteAsync(null);
 
         Assert.False(session.IsAuthenticated);
-        Assert.Empty(desktop.Windows.OfType<POSWindow>());
+        Assert.DoesNotContain(pos, desktop.Windows);
         Assert.IsType<LoginPage>(main.MainNav.NavigationStack.Last());
         Assert.False((await Auth.NextStartAsync()).IsAuthenticated);
     }

@@ -10,10 +10,8 @@ using SyreLia.Views;
 namespace SyreLia.Tests;
 
 /// <summary>Cash history and reset codes (issue 10), through the view models and ResetCodeDialog.</summary>
-public class CashHistoryTests : IDisposable
+public class CashHistoryTests
 {
-    public void Dispose() => Setup.ForgetTokens();
-
     [AvaloniaFact]
     public async Task History_lists_the_movements_of_the_cash_actions_and_a_cash_sale_with_their_totals()
     {

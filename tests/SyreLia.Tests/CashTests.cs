@@ -10,11 +10,8 @@ using SyreLia.Views;
 namespace SyreLia.Tests;
 
 /// <summary>Issue 16 (the POS bills list, cash actions, closing the shift) and the cash tests of issue 4.</summary>
-public class CashTests : IDisposable
+public class CashTests
 {
-    /// <summary>The next test's program start must find no session left signed in.</summary>
-    public void Dispose() => new TokenStore().ClearTokens();
-
     [AvaloniaFact]
     public async Task Open_deposit_withdraw_and_a_cash_sale_give_the_balance_the_cash_window_shows()
     {

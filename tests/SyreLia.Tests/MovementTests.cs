@@ -11,11 +11,8 @@ using SyreLia.Views;
 
 namespace SyreLia.Tests;
 
-public class MovementTests : IDisposable
+public class MovementTests
 {
-    /// <summary>Leaves no session behind for the next test's App to resume.</summary>
-    public void Dispose() => new TokenStore().ClearTokens();
-
     [AvaloniaFact]
     public async Task A_movement_from_POS_moves_the_stock_and_writes_the_xls_from_the_template()
     {

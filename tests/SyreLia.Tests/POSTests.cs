@@ -18,11 +18,8 @@ using SyreLia.Views;
 namespace SyreLia.Tests;
 
 /// <summary>Issue 15 (selling in the POS window) and the POS bill tests of issue 4.</summary>
-public class POSTests : IDisposable
+public class POSTests
 {
-    /// <summary>The next test's program start must find no session left signed in.</summary>
-    public void Dispose() => new TokenStore().ClearTokens();
-
     [AvaloniaFact]
     public async Task Products_are_found_by_text_page_by_page_or_by_code_with_Enter_with_their_unit_stock()
     {

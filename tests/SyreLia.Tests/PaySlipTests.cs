@@ -17,11 +17,8 @@ using UglyToad.PdfPig;
 
 namespace SyreLia.Tests;
 
-public class PaySlipTests : IDisposable
+public class PaySlipTests
 {
-    /// <summary>Leaves no session behind for the next test's App to resume.</summary>
-    public void Dispose() => new TokenStore().ClearTokens();
-
     [AvaloniaFact]
     public async Task A_pay_slip_from_POS_is_saved_with_a_new_client_and_printed_in_two_copies()
     {
@@ -197,14 +194,6 @@ public class PaySlipTests : IDisposable
 static class PayDocs
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-
-    /// <summary>
-    /// The program fixes its settings path (~/.config/SyreLia) when the first App starts, and
-    /// GetFolderPath gives "" for a folder that does not exist, so TestApp's home needs .config
-    /// before that, or sign-in writes beside the test binary and fails.
-    /// </summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void CreateConfigFolder() => Directory.CreateDirectory(Path.Combine(TestApp.Home, ".config"));
 
     public const string Password = "secret12";
     public static string Email { get; private set; } = "";

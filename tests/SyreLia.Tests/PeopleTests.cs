@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -12,10 +11,8 @@ using SyreLia.Views;
 namespace SyreLia.Tests;
 
 /// <summary>Clients, units and employees (issue 8), through the view models and MainWindow's dialogs.</summary>
-public class PeopleTests : IDisposable
+public class PeopleTests
 {
-    public void Dispose() => Setup.ForgetTokens();
-
     [AvaloniaFact]
     public async Task Clients_list_pages_by_fifty()
     {
@@ -223,8 +220,6 @@ static class Setup
 
     /// <summary>The HOME is shared by all tests: a test that signed in leaves no refresh token behind,
     /// so the next program starts signed out.</summary>
-    public static void ForgetTokens() => App.Services.GetRequiredService<ITokenStore>().ClearTokens();
-
     public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     public static async Task<T> GetAsync<T>(SessionService s, string url)
@@ -262,12 +257,4 @@ static class Setup
         if (unitId is not null) dlg.UnitCombo.SelectedItem = dlg.UnitCombo.Items.Cast<Unit>().Single(u => u.Id == unitId);
         dlg.PasswordBox.Text = dlg.ConfirmPasswordBox.Text = "password1";
     }
-}
-
-static class TestHome
-{
-    /// <summary>TestApp points XDG_CONFIG_HOME at a folder it does not create; without it the program's
-    /// settings (and so its tokens) would go to a relative path. Made before the first App is built.</summary>
-    [ModuleInitializer]
-    internal static void CreateConfigFolder() => Directory.CreateDirectory(Path.Combine(TestApp.Home, ".config"));
 }

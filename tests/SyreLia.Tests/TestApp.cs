@@ -36,12 +36,12 @@ public static class TestApp
         Environment.SetEnvironmentVariable("API", ApiUrl);
         // No update feed is served there, so the startup check finds nothing to offer.
         Environment.SetEnvironmentVariable("SYRELIA_UPDATE_URL", ApiUrl + "updates");
-        // Program's builder, with the lifetime that StartWithClassicDesktopLifetime would give.
+        // The lifetime that StartWithClassicDesktopLifetime hands in, without its run loop. The
+        // settings file outlives each test's App, so every test starts signed out.
         var builder = Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-        // The lifetime that StartWithClassicDesktopLifetime hands in, without its run loop.
         typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
             .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
-        return builder;
+        return builder.AfterPlatformServicesSetup(_ => new TokenStore().ClearTokens());
     }
 
     static void StartApi()
