@@ -1069,10 +1069,10 @@ public partial class UnitStockViewModel
         var dialog = _mainWindow.UnitStockDialog;
         var notifications = _mainWindow._notificationManager;
         dialog.IsVisible = true;
-        // A new Saved and Cancelled handler is added on every toggle and none is removed, so
-        // handlers pile up across repeated openings.
-        dialog.Saved += () =>
+        // The handlers remove themselves when the dialog closes, so each opening has one pair.
+        void OnSaved()
         {
+            Unhook();
             dialog.IsVisible = false;
             notifications.Show(new Notification
             {
@@ -1081,7 +1081,10 @@ public partial class UnitStockViewModel
                 Type = NotificationType.Success,
                 Expiration = TimeSpan.FromSeconds(10)
             });
-        };
-        dialog.Cancelled += () => dialog.IsVisible = false;
+        }
+        void OnCancelled() { Unhook(); dialog.IsVisible = false; }
+        void Unhook() { dialog.Saved -= OnSaved; dialog.Cancelled -= OnCancelled; }
+        dialog.Saved += OnSaved;
+        dialog.Cancelled += OnCancelled;
     }
 }
