@@ -6,8 +6,10 @@ namespace SyreLia.Services;
 
 public static class SettingsStore
 {
+    // Create: where the folder is missing (e.g. no ~/.config), the path would otherwise come back
+    // empty and the file would land in the working directory.
     static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "SyreLia", "settings.json");
 
     static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
