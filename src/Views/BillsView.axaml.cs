@@ -166,7 +166,8 @@ public partial class BillsView : UserControl
                     Barcode = x.Barcode,
                     Quantity = x.Quantity,
                     Price = x.Price,
-                    Vat = x.Vat
+                    Vat = x.Vat,
+                    DiscountPercent = x.DiscountPercent
                 }).ToList());
             // The clicked button has focus, not the checkbox, so this setter does not trigger a
             // PATCH from OnBillExportChanged.

@@ -270,6 +270,9 @@ public partial class NewSaleDialog : UserControl
     {
         _isManager = isManager;
         ClearForm();
+        // The control loads with the main window, before anyone signs in, so the first page is
+        // (re)requested here; LoadClientsAsync ignores the call once the last page was read.
+        _ = LoadClientsAsync();
         IsVisible = true;
         _tcs = new TaskCompletionSource<Dictionary<string, string>?>();
         return _tcs.Task;
