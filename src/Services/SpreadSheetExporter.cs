@@ -28,7 +28,7 @@ public static class SpreadSheetExporter
             throw new FileNotFoundException("Template-i nuk u gjet: " + templatePath);
 
         var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
             "SyreLia");
         Directory.CreateDirectory(dir);
         var next = NextBillPath(dir);
@@ -61,7 +61,7 @@ public static class SpreadSheetExporter
     public static async Task ExportBillFromCartAsync(IEnumerable<POSCartLine> cart)
     {
         var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
             "SyreLia");
         Directory.CreateDirectory(dir);
 
@@ -145,7 +145,7 @@ public static class SpreadSheetExporter
             throw new FileNotFoundException("Template-i nuk u gjet: isoft-movement-template.xls");
         
         var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
             "SyreLia/Levizjet");
         Directory.CreateDirectory(dir);
 

@@ -10,7 +10,7 @@ namespace SyreLia.ViewModels;
 internal static class UnitLinkStore
 {
     private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SyreLia", "unit-links.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "SyreLia", "unit-links.json");
 
     public static Dictionary<string, long> Load()
     {

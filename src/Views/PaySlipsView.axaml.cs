@@ -121,7 +121,7 @@ public partial class PaySlipsView : UserControl
             if (pdfBytes is not null)
             {
                 var targetDir = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+                    Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
                     "SyreLia",
                     "Fletepagesat");
 

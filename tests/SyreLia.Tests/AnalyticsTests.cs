@@ -3,16 +3,16 @@ using Microsoft.Extensions.DependencyInjection;
 using SyreLia.Enums;
 using SyreLia.ViewModels;
 using SyreLia.Views;
-using Shop = SyreLia.Tests.UnitStockTests.Shop;
 
 namespace SyreLia.Tests;
+
 
 public class AnalyticsTests
 {
     [AvaloniaFact]
     public async Task Statistikat_charts_the_bills_made_in_POS()
     {
-        var shop = await Shop.OpenAsync(3);
+        var shop = await UnitStockTests.Shop.OpenAsync(3);
         // Bills as POSViewModel.CompleteBillAsync posts them: per line the product code, quantity
         // and net total; cash and card amounts only for a combined payment.
         await BillAsync(shop, shop.UnitA, PaymentType.Cash, null, null, (0, 4, 8m), (1, 1, 3m));
@@ -53,7 +53,7 @@ public class AnalyticsTests
         Assert.NotEmpty(view.HeatmapPlot.Plot.GetPlottables());
     }
 
-    static async Task BillAsync(Shop shop, long unitId, PaymentType type, decimal? cash, decimal? card,
+    static async Task BillAsync(UnitStockTests.Shop shop, long unitId, PaymentType type, decimal? cash, decimal? card,
         params (int Product, double Quantity, decimal Net)[] lines)
     {
         var response = await TestApp.Send(shop.Session, HttpMethod.Post, "api/sales/bills", new

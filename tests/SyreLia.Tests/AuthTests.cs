@@ -217,16 +217,14 @@ public class AuthTests
         var main = await Auth.StartedAsync();
         var session = await TestApp.SignUpOwnerAsync();
         var menu = App.Services.GetRequiredService<MainViewModel>();
-        // The lifetime is shared by the tests, so windows of earlier tests' programs are left aside.
-        var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
-        var earlier = desktop.Windows.ToList();
         await menu.SelectNavItemCommand.ExecuteAsync("pos");
-        var pos = Assert.Single(desktop.Windows.Except(earlier).OfType<POSWindow>());
+        var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        Assert.Single(desktop.Windows.OfType<POSWindow>());
 
         await menu.HandleLogoutCommand.ExecuteAsync(null);
 
         Assert.False(session.IsAuthenticated);
-        Assert.DoesNotContain(pos, desktop.Windows);
+        Assert.Empty(desktop.Windows.OfType<POSWindow>());
         Assert.IsType<LoginPage>(main.MainNav.NavigationStack.Last());
         Assert.False((await Auth.NextStartAsync()).IsAuthenticated);
     }

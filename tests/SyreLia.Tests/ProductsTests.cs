@@ -19,11 +19,8 @@ using SyreLia.Views;
 
 namespace SyreLia.Tests;
 
-public class ProductsTests : IDisposable
+public class ProductsTests
 {
-    // The settings file outlives the App, so no test leaves a session for the next start.
-    public void Dispose() => new TokenStore().ClearTokens();
-
     static readonly string[] Header = ["Kodi", "Emri", "Cmimi Shitjes", "Barkodi", "TVSH", "Njesia"];
 
     [AvaloniaFact]

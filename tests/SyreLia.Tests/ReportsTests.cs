@@ -8,10 +8,8 @@ using SyreLia.Views;
 
 namespace SyreLia.Tests;
 
-public class ReportsTests : IDisposable
+public class ReportsTests
 {
-    public void Dispose() => TestHome.ForgetLogin();
-
     /// <summary>
     /// The shop's two bills: besa's in Prizren 1 paid cash (Kafe ×2, Caj ×1: 6.20), and drin's in
     /// Pejë 2 paid by card (Caj ×5 at 10% off: 6.00 gross, 5.40 net).

@@ -19,10 +19,8 @@ using SyreLia.Views;
 
 namespace SyreLia.Tests;
 
-public class SalesTests : IDisposable
+public class SalesTests
 {
-    public void Dispose() => TestHome.ForgetLogin();
-
     [AvaloniaFact]
     public async Task Sales_list_shows_each_sold_line_with_the_product_columns_50_a_page_and_refreshes()
     {
@@ -355,18 +353,4 @@ sealed class Shop
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         return (await response.Content.ReadFromJsonAsync<T>())!;
     }
-}
-
-static class TestHome
-{
-    /// <summary>
-    /// TestApp points XDG_CONFIG_HOME at its home without creating it, and .NET then gives an empty
-    /// ApplicationData path, so the settings (refresh token) would go to ./SyreLia, where the
-    /// program's own SyreLia executable already is. Made before the program starts.
-    /// </summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void CreateConfigFolder() => Directory.CreateDirectory(Path.Combine(TestApp.Home, ".config"));
-
-    /// <summary>Leaves no saved login behind for the next test's startup.</summary>
-    public static void ForgetLogin() => App.Services.GetRequiredService<ITokenStore>().ClearTokens();
 }

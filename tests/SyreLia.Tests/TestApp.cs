@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
@@ -36,12 +37,17 @@ public static class TestApp
         Environment.SetEnvironmentVariable("API", ApiUrl);
         // No update feed is served there, so the startup check finds nothing to offer.
         Environment.SetEnvironmentVariable("SYRELIA_UPDATE_URL", ApiUrl + "updates");
-        // The lifetime that StartWithClassicDesktopLifetime hands in, without its run loop. The
-        // settings file outlives each test's App, so every test starts signed out.
+        // Each test's App gets, as StartWithClassicDesktopLifetime hands in, a classic desktop
+        // lifetime of its own (without its run loop); the next one is laid ready once an App is set
+        // up. It never shuts down, as closing a test's last window would end the test process. The
+        // settings file outlives each App, so every test starts signed out.
+        var lifetime = typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var builder = Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
-        return builder.AfterPlatformServicesSetup(_ => new TokenStore().ClearTokens());
+        static ClassicDesktopStyleApplicationLifetime Next() => new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        lifetime.SetValue(builder, Next());
+        return builder
+            .AfterPlatformServicesSetup(_ => new TokenStore().ClearTokens())
+            .AfterSetup(b => lifetime.SetValue(b, Next()));
     }
 
     static void StartApi()

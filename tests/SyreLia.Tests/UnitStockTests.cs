@@ -355,11 +355,4 @@ public class UnitStockTests
             }
         }
     }
-
-    /// <summary>
-    /// ApplicationData (settings, tokens, unit links) resolves only to a folder that exists, as it
-    /// does on a desktop; it is made before the program first reads it.
-    /// </summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void MakeConfigFolder() => Directory.CreateDirectory(Path.Combine(TestApp.Home, ".config"));
 }
