@@ -1,4 +1,4 @@
-// Stand-in for the SyreLia REST API, written from the client's calls (see /work/shared/api-contract.md).
+// Stand-in for the SyreLia REST API, written from the client's calls (the rules of shared/api-contract.md).
 // Start: dotnet run --project stubs/Api   (listens on appsettings "Urls", default http://127.0.0.1:5080;
 // override with --urls or ASPNETCORE_URLS). Client: API=http://127.0.0.1:5080/
 using SyreLiaApi;

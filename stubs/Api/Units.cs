@@ -1,24 +1,13 @@
 // Stand-in for the SyreLia REST API, written from the client's calls (contract §4).
-// Country/city rules copied from the client's src/Constants/Countries.cs (exact, case-sensitive).
+// Country/city rules: the client's own src/Constants/Countries.cs, compiled in (exact, case-sensitive).
+using SyreLia.Constants;
+
 namespace SyreLiaApi;
 
 public record UnitBody(long? Id, string? Name, string? PrevName, string? Country, string? City);
 
 public static class UnitRoutes
 {
-    public const string Kosovo = "Kosovë";
-    public static readonly HashSet<string> KosovoCities = new(StringComparer.Ordinal)
-    {
-        "Prishtinë", "Prizren", "Ferizaj", "Gjilan", "Pejë", "Gjakovë",
-        "Mitrovicë e Jugut", "Mitrovicë e Veriut", "Vushtrri", "Podujevë",
-        "Fushë Kosovë", "Obiliq", "Lipjan", "Drenas", "Graçanicë",
-        "Shtërpcë", "Suharekë", "Rahovec", "Deçan", "Junik",
-        "Dragash", "Mamushë", "Istog", "Klinë", "Skënderaj",
-        "Viti", "Kamenicë", "Kaçanik", "Hani i Elezit", "Novobërdë",
-        "Shtime", "Kllokot", "Partesh", "Ranillug", "Zubin Potok",
-        "Zveçan", "Leposaviq", "Malishevë"
-    };
-
     public static object Dto(UnitRec u) => new
     {
         id = u.Id, name = u.Name, country = u.Country, city = u.City, createdAt = u.CreatedAt,
@@ -27,8 +16,8 @@ public static class UnitRoutes
     static IResult? Validate(UnitBody b)
     {
         if ((b.Name?.Trim() ?? "").Length < 2) return Http.Err(400, "invalid-name");
-        if (b.Country != Kosovo) return Http.Err(400, "invalid-country");
-        if (b.City is null || !KosovoCities.Contains(b.City)) return Http.Err(400, "invalid-city");
+        if (!Countries.IsValidCountry(b.Country ?? "")) return Http.Err(400, "invalid-country");
+        if (b.City is null || !Countries.KosovoCities.Contains(b.City)) return Http.Err(400, "invalid-city");
         return null;
     }
 
