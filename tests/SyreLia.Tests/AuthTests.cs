@@ -244,14 +244,8 @@ static class Auth
     /// <summary>A new owner and business, signed up through the program's SessionService; password "secret12".</summary>
     public static async Task<(SessionService, string Email)> SignUpAsync()
     {
-        var session = App.Services.GetRequiredService<SessionService>();
-        var id = Guid.NewGuid().ToString("N")[..8];
-        await session.SignUp(new SignUpBody
-        {
-            FirstName = "Arta", LastName = "Krasniqi", BusinessName = "Biznesi " + id,
-            Email = $"owner{id}@example.com", Password = "secret12", InvitationCode = "SYRELIA-LOCAL-2025",
-        });
-        return (session, $"owner{id}@example.com");
+        var email = $"owner{Guid.NewGuid():N}@example.com";
+        return (await TestApp.SignUpOwnerAsync(email: email), email);
     }
 
     /// <summary>A new unit with the given employees (password "secret123"), made by the signed-in owner.</summary>

@@ -207,15 +207,8 @@ static class PayDocs
     {
         var main = App.Services.GetRequiredService<MainWindow>();
         await TestApp.WaitFor(() => main.MainNav.NavigationStack.Count > 0);
-        var session = App.Services.GetRequiredService<SessionService>();
-        var id = Guid.NewGuid().ToString("N")[..8];
-        Email = $"owner{id}@example.com";
-        await session.SignUp(new SignUpBody
-        {
-            FirstName = "Arta", LastName = "Krasniqi", BusinessName = "Biznesi " + id, Email = Email, Password = Password,
-            InvitationCode = "SYRELIA-LOCAL-2025",
-        });
-        return session;
+        Email = $"owner{Guid.NewGuid():N}@example.com";
+        return await TestApp.SignUpOwnerAsync(Password, Email);
     }
 
     /// <summary>Puts the printer stand-in first on PATH with one printer, and returns its fresh job folder.</summary>

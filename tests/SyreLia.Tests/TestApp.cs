@@ -84,14 +84,14 @@ public static class TestApp
     /// Signs up a new owner with its own business through the program's SessionService and
     /// returns that service, signed in.
     /// </summary>
-    public static async Task<SessionService> SignUpOwnerAsync(string password = "secret12")
+    public static async Task<SessionService> SignUpOwnerAsync(string password = "secret12", string? email = null)
     {
         var session = App.Services.GetRequiredService<SessionService>();
         var id = Guid.NewGuid().ToString("N")[..8];
         await session.SignUp(new SignUpBody
         {
             FirstName = "Arta", LastName = "Krasniqi", BusinessName = "Biznesi " + id,
-            Email = $"owner{id}@example.com", Password = password, InvitationCode = "SYRELIA-LOCAL-2025",
+            Email = email ?? $"owner{id}@example.com", Password = password, InvitationCode = "SYRELIA-LOCAL-2025",
         });
         return session;
     }
