@@ -25,9 +25,12 @@ public partial class SessionService(
     [ObservableProperty]
     private bool _isEmployee = false;
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(BusinessName))]
     private SessionInfo? _session;
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(BusinessName))]
     private EmployeeSessionInfo? _employeeSession;
+    public string? BusinessName => Session?.BusinessName ?? EmployeeSession?.BusinessName;
     private string RefreshUrl => IsEmployee ? "api/auth/employee/refresh" : "api/auth/refresh";
     private string SessionUrl => IsEmployee ? "api/auth/employee/session" : "api/auth/session";
     private string LogoutUrl => IsEmployee ? "api/auth/employee/logout" : "api/auth/logout";
@@ -104,6 +107,9 @@ public partial class SessionService(
         request.Headers.Add("RefreshToken", refreshToken);
 
         var response = await _http.SendAsync(request);
+        // A logout or another sign-in while the refresh was under way has replaced the stored
+        // token; the answer is dropped so that it cannot bring the old session back.
+        if (_tokenStore.GetRefreshToken() != refreshToken) return IsAuthenticated;
         if (response.IsSuccessStatusCode)
         {
             var tokens = await response.Content.ReadFromJsonAsync<SignInResponse>();

@@ -55,6 +55,9 @@ public partial class BillsView : UserControl
         // that sets ExportedToSpreadSheet never starts a request.
         if (!checkBox.IsFocused)
             return;
+        // A response already at hand would finish this handler inside the click, before the
+        // click's two-way binding writes IsChecked back and undoes the rollback below.
+        await Task.Yield();
         try
         {
             bool newValue = checkBox.IsChecked ?? false;

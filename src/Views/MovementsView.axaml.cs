@@ -43,6 +43,9 @@ public partial class MovementsView : UserControl
         // is ignored.
         if (!toggle.IsFocused || toggle.IsChecked != true)
             return;
+        // A response already at hand would finish this handler inside the click, before the
+        // click's two-way binding writes IsChecked back and undoes the rollback below.
+        await Task.Yield();
 
         try
         {

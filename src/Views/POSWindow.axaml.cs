@@ -404,6 +404,9 @@ public partial class POSWindow : Window, IDialogHost
         // from a binding or list recycling, and those must not send a PATCH.
         if (!checkBox.IsFocused)
             return;
+        // A response already at hand would finish this handler inside the click, before the
+        // click's two-way binding writes IsChecked back and undoes the rollback below.
+        await Task.Yield();
 
         try
         {

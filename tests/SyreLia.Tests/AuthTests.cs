@@ -96,6 +96,8 @@ public class AuthTests
         await session.LogOutAsync();
         var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
         var menu = App.Services.GetRequiredService<MainViewModel>();
+        Task SidebarShowsBusiness() => TestApp.WaitFor(() => main.GetVisualDescendants()
+            .OfType<Sidebar>().SelectMany(s => s.GetVisualDescendants().OfType<TextBlock>()).Any(t => t.Text == business));
 
         await Auth.EmployeeSignInAsync(business, "kasa1");
         Assert.IsType<POSWindow>(desktop.MainWindow);
@@ -106,11 +108,13 @@ public class AuthTests
         Assert.IsType<DashboardPage>(main.MainNav.NavigationStack.Last());
         Assert.Equal(["home", "sales", "bills", "employees", "cash-history", "pay-slips", "movements"],
             menu.NavItems.Select(i => i.Key));
+        await SidebarShowsBusiness();
         await session.LogOutAsync();
 
         await Auth.EmployeeSignInAsync(business, "financa1");
         Assert.IsType<DashboardPage>(main.MainNav.NavigationStack.Last());
         Assert.Contains(menu.NavItems, i => i.Key == "units");
+        await SidebarShowsBusiness();
         Assert.DoesNotContain(menu.NavItems.Single(i => i.Key == "sales").Children, c => c.Key == "pos");
     }
 
