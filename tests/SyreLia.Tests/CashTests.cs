@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using CommunityToolkit.Mvvm.Input;
 using SyreLia.Enums;
 using SyreLia.Models;
@@ -97,8 +98,11 @@ public class CashTests
         Assert.Equal(51, vm.Bills.Count);
         Assert.Equal(51.0, vm.BillsTotal);
 
+        // A row's buttons exist once the list has laid the row out.
+        Task RowShown(object row) => TestApp.WaitFor(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.DataContext == row));
         var bill = vm.Bills[0];
         var before = Pos.Exports();
+        await RowShown(bill);
         Pos.Click(w, "Eksporto", bill);
         await TestApp.WaitFor(() => bill.ExportedToSpreadSheet && !bill.IsExporting);
         Assert.Single(Pos.Exports().Except(before));
@@ -109,6 +113,7 @@ public class CashTests
         vm.BillSearch = bill.Id.ToString();
         await TestApp.WaitFor(() => !vm.BillsLoading && vm.Bills is [{ } found] && found.Id == bill.Id);
 
+        await RowShown(vm.Bills[0]);
         Pos.Click(w, "Fshij", vm.Bills[0]);
         await TestApp.WaitFor(() => w.ConfirmDialog.IsVisible);
         Pos.Click(w.ConfirmDialog.ConfirmButton);

@@ -32,6 +32,8 @@ public class PeopleTests
         var (main, _) = await Setup.StartAsync();
         var vm = App.Services.GetRequiredService<ClientsViewModel>();
         var dlg = main.NewClientDialog;
+        // A reload asked for while the first page is still loading is dropped.
+        await TestApp.WaitFor(() => !vm.Loading);
 
         vm.ShowNewClientFormCommand.Execute(null);
         await TestApp.WaitFor(() => dlg.IsVisible);
