@@ -96,9 +96,6 @@ public class AuthTests
         await session.LogOutAsync();
         var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
         var menu = App.Services.GetRequiredService<MainViewModel>();
-        Task SidebarShowsBusiness() => TestApp.WaitFor(() => main.GetVisualDescendants()
-            .OfType<Sidebar>().SelectMany(s => s.GetVisualDescendants().OfType<TextBlock>()).Any(t => t.Text == business));
-
         await Auth.EmployeeSignInAsync(business, "kasa1");
         Assert.IsType<POSWindow>(desktop.MainWindow);
         Assert.False(main.IsVisible);
@@ -108,13 +105,13 @@ public class AuthTests
         Assert.IsType<DashboardPage>(main.MainNav.NavigationStack.Last());
         Assert.Equal(["home", "sales", "bills", "employees", "cash-history", "pay-slips", "movements"],
             menu.NavItems.Select(i => i.Key));
-        await SidebarShowsBusiness();
+        await Auth.SidebarShows(main, business);
         await session.LogOutAsync();
 
         await Auth.EmployeeSignInAsync(business, "financa1");
         Assert.IsType<DashboardPage>(main.MainNav.NavigationStack.Last());
         Assert.Contains(menu.NavItems, i => i.Key == "units");
-        await SidebarShowsBusiness();
+        await Auth.SidebarShows(main, business);
         Assert.DoesNotContain(menu.NavItems.Single(i => i.Key == "sales").Children, c => c.Key == "pos");
     }
 
@@ -184,8 +181,7 @@ public class AuthTests
         var menu = App.Services.GetRequiredService<MainViewModel>();
         var dashboard = (DashboardPage)main.MainNav.NavigationStack.Last();
 
-        await TestApp.WaitFor(() => main.GetVisualDescendants().OfType<Sidebar>().Single()
-            .GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == session.Session!.BusinessName));
+        await Auth.SidebarShows(main, session.Session!.BusinessName);
         Assert.IsType<HomeView>(menu.CurrentModule);
 
         var sales = menu.NavItems.Single(i => i.Key == "sales");
@@ -244,6 +240,10 @@ static class Auth
         await TestApp.WaitFor(() => main.MainNav.NavigationStack.Count > 0);
         return main;
     }
+
+    /// <summary>Waits until the main window's sidebar shows the text, as its header does the business name.</summary>
+    public static Task SidebarShows(MainWindow main, string text) => TestApp.WaitFor(() => main.GetVisualDescendants()
+        .OfType<Sidebar>().SelectMany(s => s.GetVisualDescendants().OfType<TextBlock>()).Any(t => t.Text == text));
 
     /// <summary>A new owner and business, signed up through the program's SessionService; password "secret12".</summary>
     public static async Task<(SessionService, string Email)> SignUpAsync()
