@@ -202,6 +202,7 @@ public class App : Avalonia.Application
         catch (Exception ex)
         {
             Logger.Error(ex.Message);
+            await ShowLoginAsync();
         }
     }
 

@@ -13,7 +13,7 @@ public class SalesReportBody
     public bool ShowItems { get; set; }
 }
 
-public class SalesReportRowDto
+public partial class SalesReportRowDto
 {
     public long BillId { get; set; }
     public long SaleId { get; set; }
@@ -55,7 +55,7 @@ public record SalesReportDto(
     decimal TotalDiscount,
     decimal TotalNet);
 
-public class SalesReportBillDto
+public partial class SalesReportBillDto
 {
     public long BillId { get; set; }
     public DateTime CreatedAt { get; set; }

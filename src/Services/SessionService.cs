@@ -103,24 +103,31 @@ public partial class SessionService(
     /// </summary>
     private async Task<bool> TryRefreshAsync(string refreshToken)
     {
-        var request = new HttpRequestMessage(HttpMethod.Patch, RefreshUrl);
-        request.Headers.Add("RefreshToken", refreshToken);
-
-        var response = await _http.SendAsync(request);
-        // A logout or another sign-in while the refresh was under way has replaced the stored
-        // token; the answer is dropped so that it cannot bring the old session back.
-        if (_tokenStore.GetRefreshToken() != refreshToken) return IsAuthenticated;
-        if (response.IsSuccessStatusCode)
+        try
         {
-            var tokens = await response.Content.ReadFromJsonAsync<SignInResponse>();
-            if (tokens is not null)
+            var request = new HttpRequestMessage(HttpMethod.Patch, RefreshUrl);
+            request.Headers.Add("RefreshToken", refreshToken);
+
+            var response = await _http.SendAsync(request);
+            // A logout or another sign-in while the refresh was under way has replaced the stored
+            // token; the answer is dropped so that it cannot bring the old session back.
+            if (_tokenStore.GetRefreshToken() != refreshToken) return IsAuthenticated;
+            if (response.IsSuccessStatusCode)
             {
-                _accessToken.Token = tokens.AccessToken;
-                _tokenStore.SaveRefreshToken(tokens.RefreshToken);
-                IsAuthenticated = true;
-                await UpdateSessionAsync();
-                return true;
+                var tokens = await response.Content.ReadFromJsonAsync<SignInResponse>();
+                if (tokens is not null)
+                {
+                    _accessToken.Token = tokens.AccessToken;
+                    _tokenStore.SaveRefreshToken(tokens.RefreshToken);
+                    IsAuthenticated = true;
+                    await UpdateSessionAsync();
+                    return true;
+                }
             }
+        }
+        catch (Exception e)
+        {
+            Logger.Error(e.Message);
         }
 
         IsAuthenticated = false;
@@ -218,12 +225,12 @@ public partial class SessionService(
     {
         try
         {
-            // Sent with an empty header value when no refresh token is stored.
-            var refreshToken = _tokenStore.GetRefreshToken() ?? string.Empty;
+            // Sent with an empty header value when no refresh token is stored. Read for each send, so
+            // a retry after a 401 sends the token that the refresh saved.
             await FetchWithAuthAsync(
                 () => new HttpRequestMessage(HttpMethod.Delete, LogoutUrl)
                 {
-                    Headers = { { "RefreshToken", refreshToken } }
+                    Headers = { { "RefreshToken", _tokenStore.GetRefreshToken() ?? string.Empty } }
                 }
             );
         }

@@ -149,9 +149,10 @@ public static class SpreadSheetExporter
             "SyreLia/Levizjet");
         Directory.CreateDirectory(dir);
 
-        // Number is the count of matching files plus one, not the highest number. Example: files
-        // -1 and -3 exist, giving -3, and File.Create overwrites it.
+        // Number is the count of matching files plus one, raised past a name already taken, so that
+        // an earlier export is never overwritten. Example: files -1 and -3 exist, giving -4.
         var i = Directory.GetFiles(dir, $"{movement.FromCity}-{movement.ToCity}-*.xls").Length + 1;
+        while (File.Exists(Path.Combine(dir, $"{movement.FromCity}-{movement.ToCity}-{i}.xls"))) i++;
         var fileName = $"{movement.FromCity}-{movement.ToCity}-{i}.xls";
         var filePath = Path.Combine(dir, fileName);
 

@@ -167,6 +167,11 @@ public class AuthTests
         var next = await Auth.NextStartAsync();
         Assert.True(next.IsAuthenticated && next.IsEmployee);
         Assert.Equal(EmployeeType.Manager, next.EmployeeSession?.Type);
+
+        // A start while the server can't be reached leaves the service signed out instead of failing.
+        var offline = new SessionService(new TokenStore(), new AccessTokenHolder(), new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") });
+        await offline.InitializeAsync();
+        Assert.False(offline.IsAuthenticated);
     }
 
     [AvaloniaFact]

@@ -136,11 +136,16 @@ public class MovementTests
         await TestApp.WaitFor(() => !vm.Loading && view.GetVisualDescendants().OfType<CheckBox>().Count() == 2);
 
         var fours = vm.Movements.Single(m => m.Lines.Single().LineText.EndsWith("× 4"));
+        // An earlier export past a gap in the numbering (one was deleted) is kept, not overwritten.
+        Directory.CreateDirectory(Movements.Folder);
+        var earlier = Path.Combine(Movements.Folder, $"Prishtinë-Prizren-{Directory.GetFiles(Movements.Folder, "Prishtinë-Prizren-*").Length + 2}.xls");
+        File.WriteAllText(earlier, "earlier export");
         var files = Movements.Files();
         await vm.ExportMovementCommand.ExecuteAsync(fours);
         Assert.True(fours.Exported);
         var (_, rows) = await Movements.NewXlsAsync(files);
         Assert.Equal([$"3800001 Uje 0.5L 4 {0.30m}"], rows.Skip(1));
+        Assert.Equal("earlier export", File.ReadAllText(earlier));
 
         var box = view.GetVisualDescendants().OfType<CheckBox>().Single(c => c.DataContext != fours);
         box.Focus();
@@ -175,7 +180,7 @@ static class Movements
             .EnumerateArray().Where(u => u.GetProperty("unitId").GetInt64() == unitId).Sum(u => u.GetProperty("quantity").GetDecimal());
     }
 
-    static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SyreLia", "Levizjet");
+    public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SyreLia", "Levizjet");
 
     public static string[] Rows(string file)
     {
