@@ -142,7 +142,13 @@ public partial class CashHistoryViewModel : ObservableObject
         SelectedUnit = null;
         SelectedEmployee = null;
         SelectedType = MovementTypes[0];
+        From = To = null;
         Rows.Clear();
+        Page = 1;
+        TotalCount = 0;
+        TotalDeposits = TotalWithdrawals = TotalCashSales = 0;
+        PrevPageCommand.NotifyCanExecuteChanged();
+        NextPageCommand.NotifyCanExecuteChanged();
     }
 
     [RelayCommand(CanExecute = nameof(CanGoPrev))]

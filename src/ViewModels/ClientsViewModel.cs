@@ -67,6 +67,7 @@ public partial class ClientsViewModel : ObservableObject
         // appending.
         Page = 1;
         VisibleClients = [];
+        SelectedClientIds.Clear();
         await LoadAsync();
     }
 
@@ -74,10 +75,12 @@ public partial class ClientsViewModel : ObservableObject
     public async Task LoadAsync()
     {
         // Re-entrant calls return at once, so a second trigger while a request is running is
-        // dropped rather than queued.
+        // dropped rather than queued; a refresh, create or edit that reset Page while a later page
+        // loaded reloads page 1 once that load ends.
         if (Loading)
             return;
 
+        var page = Page;
         Loading = true;
         Error = string.Empty;
 
@@ -110,6 +113,8 @@ public partial class ClientsViewModel : ObservableObject
             }
 
             var clients = await response.Content.ReadFromJsonAsync<List<ClientDto>>();
+            if (Page != page)
+                return;
 
             // An empty page leaves Page unchanged, so the next load asks for the same page again.
             if (clients is null || clients.Count == 0)
@@ -155,6 +160,8 @@ public partial class ClientsViewModel : ObservableObject
         finally
         {
             Loading = false;
+            if (Page == 1 && page != 1)
+                await LoadAsync();
         }
     }
 
@@ -180,6 +187,7 @@ public partial class ClientsViewModel : ObservableObject
         {
             Page = 1;
             VisibleClients = [];
+            SelectedClientIds.Clear();
 
             await LoadAsync();
         }
@@ -195,6 +203,7 @@ public partial class ClientsViewModel : ObservableObject
         {
             Page = 1;
             VisibleClients = [];
+            SelectedClientIds.Clear();
 
             await LoadAsync();
         }
@@ -248,6 +257,7 @@ public partial class ClientsViewModel : ObservableObject
                 return;
             }
 
+            SelectedClientIds.Remove(client.Id);
             _mainWindow._notificationManager.Show(
                 new Notification
                 {
@@ -320,6 +330,8 @@ public partial class ClientsViewModel : ObservableObject
             if (!response.IsSuccessStatusCode)
             {
                 VisibleClients = backup;
+                // The finally block clears the selection, so the restored rows are unticked too.
+                foreach (var c in backup) c.IsSelected = false;
 
                 _mainWindow._notificationManager.Show(
                     new Notification
@@ -359,6 +371,7 @@ public partial class ClientsViewModel : ObservableObject
         catch (Exception ex)
         {
             VisibleClients = backup;
+            foreach (var c in backup) c.IsSelected = false;
             _mainWindow._notificationManager.Show(
                 new Notification
                 {

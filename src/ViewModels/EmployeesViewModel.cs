@@ -79,6 +79,8 @@ public partial class EmployeesViewModel : ObservableObject
         // skip the reload.
         Page = 1;
         _hasMore = true;
+        SelectedEmployees.Clear();
+        DeleteButtonEnabled = false;
         Employees.Clear();
         await LoadAsync();
     }
@@ -87,9 +89,11 @@ public partial class EmployeesViewModel : ObservableObject
     public async Task LoadAsync()
     {
         // Drops the call while a load is running, so repeated scroll or refresh triggers cannot
-        // append the same page twice.
+        // append the same page twice; a refresh or save that reset Page while a later page loaded
+        // reloads page 1 once that load ends.
         if (Loading) return;
         if (Page > 1 && !_hasMore) return;
+        var page = Page;
 
         try
         {
@@ -110,6 +114,7 @@ public partial class EmployeesViewModel : ObservableObject
             }
 
             var data = await response.Content.ReadFromJsonAsync<List<Employee>>();
+            if (Page != page) return;
             if (data == null)
             {
                 ShowNotification("Gabim", "Diçka shkoi gabim gjatë shkarkimit të punonjësve.", NotificationType.Error);
@@ -141,6 +146,7 @@ public partial class EmployeesViewModel : ObservableObject
         finally
         {
             Loading = false;
+            if (Page == 1 && page != 1) await LoadAsync();
         }
     }
 
@@ -289,6 +295,8 @@ public partial class EmployeesViewModel : ObservableObject
 
         Page = 1;
         _hasMore = true;
+        SelectedEmployees.Clear();
+        DeleteButtonEnabled = false;
 
         await LoadFromFirstPageAsync();
         ShowNotification("Sukses", "Punonjësi u ndryshua me sukses.", NotificationType.Success);

@@ -305,35 +305,29 @@ public partial class MovementsViewModel : ObservableObject
         {
             Error = "Nuk ka lidhje me internetin.";
         }
-        catch (InvalidOperationException ex)
+        catch (InvalidOperationException ex) when (ex.Message == "Levizja nuk ka produkte")
         {
             // This exception is matched by its exact message text. Any other
-            // InvalidOperationException ends without a notification.
-            if (ex.Message == "Levizja nuk ka produkte")
+            // InvalidOperationException goes to the general handler below.
+            _mainWindow.Notifications.Show(new Avalonia.Controls.Notifications.Notification
             {
-                _mainWindow.Notifications.Show(new Avalonia.Controls.Notifications.Notification
-                {
-                    Title = "Gabim",
-                    Message = "Levizja nuk ka produkte",
-                    Type = Avalonia.Controls.Notifications.NotificationType.Error,
-                    Expiration = TimeSpan.FromSeconds(10)
-                });
-            }
+                Title = "Gabim",
+                Message = "Levizja nuk ka produkte",
+                Type = Avalonia.Controls.Notifications.NotificationType.Error,
+                Expiration = TimeSpan.FromSeconds(10)
+            });
         }
-        catch (FileNotFoundException ex)
+        catch (FileNotFoundException ex) when (ex.Message.Contains("Template-i nuk u gjet"))
         {
-            // The message only has to contain this text. Any other FileNotFoundException ends
-            // without a notification.
-            if (ex.Message.Contains("Template-i nuk u gjet"))
+            // The message only has to contain this text. Any other FileNotFoundException goes to
+            // the general handler below.
+            _mainWindow.Notifications.Show(new Avalonia.Controls.Notifications.Notification
             {
-                _mainWindow.Notifications.Show(new Avalonia.Controls.Notifications.Notification
-                {
-                    Title = "Gabim",
-                    Message = ex.Message,
-                    Type = Avalonia.Controls.Notifications.NotificationType.Error,
-                    Expiration = TimeSpan.FromSeconds(10)
-                });
-            }
+                Title = "Gabim",
+                Message = ex.Message,
+                Type = Avalonia.Controls.Notifications.NotificationType.Error,
+                Expiration = TimeSpan.FromSeconds(10)
+            });
         }
         catch (Exception ex)
         {

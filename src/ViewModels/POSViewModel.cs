@@ -362,6 +362,7 @@ public partial class POSViewModel : ObservableObject
     private const int SearchPageSize = 50;
     private int _billsPage = 1;
     private bool _hasMoreBills = true;
+    private bool _billsResetPending;
     private int _searchVersion;
     private int _searchPage = 1;
     private bool _searchHasMore = true;
@@ -447,8 +448,8 @@ public partial class POSViewModel : ObservableObject
     public async Task LoadBillsAsync(bool reset = false)
     {
         // A load already in progress wins. A reset asked for meanwhile, such as a filter change,
-        // is dropped rather than queued.
-        if (BillsLoading) return;
+        // is queued and runs once that load ends.
+        if (BillsLoading) { _billsResetPending |= reset; return; }
 
         if (reset)
         {
@@ -521,6 +522,7 @@ public partial class POSViewModel : ObservableObject
         finally
         {
             BillsLoading = false;
+            if (_billsResetPending) { _billsResetPending = false; _ = LoadBillsAsync(reset: true); }
         }
     }
 
@@ -927,6 +929,8 @@ public partial class POSViewModel : ObservableObject
 
         IsCheckingOut = true;
         Error = string.Empty;
+        // The slot being billed; the user may switch to another one while the request is out.
+        var billedIndex = ActiveInvoiceIndex;
 
         var billUrl = Session.IsEmployee ? "api/sales/employee/bills" : "api/sales/bills";
 
@@ -965,10 +969,11 @@ public partial class POSViewModel : ObservableObject
                     Expiration = TimeSpan.FromSeconds(8)
                 });
 
-                // Only the active cart is cleared after success. Clearing it also resets that
-                // slot's export flag through collection tracking.
-                Cart.Clear();
-                SelectedClient = WalkInClient;
+                // Only the billed slot's cart and client are cleared after success. Clearing the
+                // cart also resets that slot's export flag through collection tracking.
+                _invoiceCarts[billedIndex].Clear();
+                _invoiceClients[billedIndex] = WalkInClient;
+                if (billedIndex == ActiveInvoiceIndex) SelectedClient = WalkInClient;
                 OnPropertyChanged(nameof(Total));
                 return true;
             }

@@ -131,7 +131,7 @@ public partial class PaySlipsViewModel : ObservableObject
             _hasMore = items.Count >= BatchSize;
             _page = page + 1;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
         }
         catch (HttpRequestException)

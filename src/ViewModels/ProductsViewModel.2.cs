@@ -164,16 +164,23 @@ public partial class ProductsViewModel : ObservableObject
                 UploadProgress = $"{p.i}/{p.total}";
             });
             
-            // Pending exports are uploaded before the unit prices are recomputed, which depends on
-            // them being present.
-            await SpreadsheetImporter.UploadPendingExportsAsync(SpreadsheetImporter.LastSelectedBillUnit);
-            UploadProgress = $"Actualizando los precios en la unidad contable ";
-            await _api.UpdateUnitPricesAsync(SpreadsheetImporter.LastSelectedBillUnit,
-                onlyDiscount);
-            UploadProgress = $"Precios actualizados ";
+            try
+            {
+                // Pending exports are uploaded before the unit prices are recomputed, which depends on
+                // them being present.
+                await SpreadsheetImporter.UploadPendingExportsAsync(SpreadsheetImporter.LastSelectedBillUnit);
+                UploadProgress = $"Actualizando los precios en la unidad contable ";
+                await _api.UpdateUnitPricesAsync(SpreadsheetImporter.LastSelectedBillUnit,
+                    onlyDiscount);
+                UploadProgress = $"Precios actualizados ";
+            } catch (Exception ex)
+            {
+                await _dialog.MessageBoxAsync(ex.Message, Constants.Constants.AppName,
+                    MsBox.Avalonia.Enums.ButtonEnum.Ok);
+            }
             
-            // No try/finally here, so a failure in the upload or price update leaves IsUploading
-            // true and the grid empty.
+            // A failure in the upload or price update is shown above; either way IsUploading is
+            // cleared and the grid reloaded.
             IsUploading = false;
             
             await LoadAsync();
@@ -231,6 +238,9 @@ public partial class ProductsViewModel : ObservableObject
             {
                 await _dialog.MessageBoxAsync(ex.Message, Constants.Constants.AppName,
                     MsBox.Avalonia.Enums.ButtonEnum.Ok);
+                // Rows whose save failed were already changed in place; the reload shows the
+                // server's state.
+                await LoadAsync();
             } finally
             {
                 Loading = false;

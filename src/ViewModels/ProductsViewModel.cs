@@ -365,8 +365,7 @@ public partial class ProductsViewModel : ObservableObject
 
         // Header cells are mapped to canonical names. An unknown header maps to null, and its
         // column is dropped from every row.
-        var headers = (await reader.ReadLineAsync())?
-            .Split(',')
+        var headers = SplitCsvLine(await reader.ReadLineAsync())?
             .Select(MapColumn)
             .ToArray();
         if (headers == null) return products;
@@ -381,7 +380,7 @@ public partial class ProductsViewModel : ObservableObject
             lineNumber++;
             if (string.IsNullOrWhiteSpace(line)) continue;
 
-            var values = line.Split(',');
+            var values = SplitCsvLine(line)!;
             // Keys are compared case-insensitively, the same way as the alias table.
             var dict = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
 
@@ -397,6 +396,29 @@ public partial class ProductsViewModel : ObservableObject
         }
 
         return products;
+    }
+
+    /// <summary>
+    /// Splits a CSV line at the commas outside quotes. A field that starts with a quote runs to its
+    /// closing quote, commas included, and "" inside it stands for one quote, as spreadsheet
+    /// programs write them; for example "Uje, 1L" stays one field.
+    /// </summary>
+    private static string[]? SplitCsvLine(string? line)
+    {
+        if (line == null) return null;
+        var fields = new List<string>();
+        var field = new StringBuilder();
+        var quoted = false;
+        for (var i = 0; i < line.Length; i++)
+        {
+            var c = line[i];
+            if (quoted && c == '"' && i + 1 < line.Length && line[i + 1] == '"') { field.Append('"'); i++; }
+            else if (c == '"' && (quoted || field.Length == 0)) quoted = !quoted;
+            else if (c == ',' && !quoted) { fields.Add(field.ToString()); field.Clear(); }
+            else field.Append(c);
+        }
+        fields.Add(field.ToString());
+        return fields.ToArray();
     }
 
     private static List<ParsedProduct> ParseExcel(string filePath)

@@ -84,6 +84,9 @@ public partial class ReportsViewModel : ObservableObject
         ToDate = null;
         FromDate = null;
         SelectedPaymentMethod = PaymentMethods?.FirstOrDefault();
+        SelectedEmployee = Employees?.FirstOrDefault();
+        SelectedUnit = Units?.FirstOrDefault();
+        OnlyDiscounted = false;
     }
     [RelayCommand]
     public async Task Generate ()

@@ -79,6 +79,14 @@ namespace SyreLia.ViewModels
             catch (Exception e)
             {
                 Logger.Error(e.Message);
+                _mainWindow._notificationManager.Show(
+                            new Notification
+                            {
+                                Title = "Gabim",
+                                Message = "Kontrolli i përditësimeve dështoi.",
+                                Type = NotificationType.Error,
+                                Expiration = TimeSpan.FromSeconds(8)
+                            });
                 return;
             }
             finally

@@ -437,8 +437,10 @@ public partial class UnitStockViewModel : ObservableObject
         try
         {
             // The dialog is reopened with the previous choices, so only the
-            // columns the file did not already declare need attention.
-            await PreviewAsync();
+            // columns the file did not already declare need attention. A cancelled dialog keeps
+            // the checked preview; new links whose dry run failed drop the file, as a first pick does.
+            var columnMap = _columnMap;
+            if (!await PreviewAsync() && _columnMap != columnMap) ResetPreview();
         }
         catch (HttpRequestException)
         {
@@ -1008,8 +1010,8 @@ public partial class UnitStockViewModel : ObservableObject
                 group.RefreshAvailableUnits();
             }
 
-            _edited.Clear();
-            HasPendingChanges = false;
+            foreach (var line in lines) _edited.Remove(line);
+            HasPendingChanges = _edited.Count > 0;
             OnPropertyChanged(nameof(CanSave));
             Notify("Sukses", "Sasitë u ruajtën me sukses", NotificationType.Success);
         }

@@ -59,7 +59,8 @@ public partial class UnitsViewModel : ObservableObject
     [RelayCommand]
     public async Task LoadAsync()
     {
-        // Calls that overlap a running load are dropped rather than queued.
+        // Calls that overlap a running load are dropped rather than queued; a refresh or save
+        // that reset Page while a later page loaded reloads page 1 once that load ends.
         if (Loading) return;
         // Page 1 clears the end-of-list flag, so a refresh can fetch again after the last page was
         // reached.
@@ -72,6 +73,7 @@ public partial class UnitsViewModel : ObservableObject
             return;
         }
 
+        var page = Page;
         Loading = true;
         Error = string.Empty;
 
@@ -87,8 +89,8 @@ public partial class UnitsViewModel : ObservableObject
             }
 
             var items = await res.Content.ReadFromJsonAsync<List<Unit>>();
-            // A null body leaves both the rows and Page unchanged.
-            if (items == null) return;
+            // A null body leaves both the rows and Page unchanged; so does a Page reset meanwhile.
+            if (items == null || Page != page) return;
 
             var display = items.ConvertAll(ToDisplay);
 
@@ -126,6 +128,7 @@ public partial class UnitsViewModel : ObservableObject
         finally
         {
             Loading = false;
+            if (Page == 1 && page != 1) await LoadAsync();
         }
     }
 

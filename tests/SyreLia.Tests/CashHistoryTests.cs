@@ -62,8 +62,10 @@ public class CashHistoryTests
         await vm.ResetCommand.ExecuteAsync(null);
         Assert.True(vm.SelectedUnit is null && vm.SelectedEmployee is null && vm.SelectedType!.Value is null);
         Assert.Equal((0, 2), (vm.Rows.Count, vm.Employees.Count));
+        Assert.Equal((null, null, 0, 0m), (vm.From, vm.To, vm.TotalCount, vm.TotalDeposits));
 
         vm.From = DateTimeOffset.Now.AddDays(1);
+        vm.To = DateTimeOffset.Now;
         await vm.GenerateCommand.ExecuteAsync(null);
         Assert.Equal("Data 'Nga' nuk mund të jetë pas datës 'Deri'.", vm.Error);
         vm.To = vm.From;

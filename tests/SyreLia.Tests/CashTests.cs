@@ -106,6 +106,7 @@ public class CashTests
         Pos.Click(w, "Eksporto", bill);
         await TestApp.WaitFor(() => bill.ExportedToSpreadSheet && !bill.IsExporting);
         Assert.Single(Pos.Exports().Except(before));
+        vm.RefreshBillsCommand.Execute(null); // the filter is picked while this reload runs
         vm.BillExportFilter = "Të eksportuara";
         await TestApp.WaitFor(() => !vm.BillsLoading && vm.Bills is [{ } only] && only.Id == bill.Id);
         vm.BillExportFilter = "Të gjitha";

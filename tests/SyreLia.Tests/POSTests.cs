@@ -157,8 +157,17 @@ public class POSTests
         await TestApp.WaitFor(() => vm.IsEmployeeLoggedIn);
         Assert.Equal(shop, vm.UnitId);
 
+        vm.SelectInvoiceCommand.Execute("2");
         await Pos.Add(vm, "A1");
-        Assert.True(await vm.CompleteBillAsync(PaymentType.Card)); // no unit to pick: the employee's
+        vm.SelectedClient = vm.Clients[1];
+        vm.SelectInvoiceCommand.Execute("1");
+        await Pos.Add(vm, "A1");
+        var billing = vm.CompleteBillAsync(PaymentType.Card); // no unit to pick: the employee's
+        vm.SelectInvoiceCommand.Execute("2"); // while the bill is on its way: this invoice stays
+        Assert.True(await billing);
+        Assert.Equal((1, "Klienti 1"), (vm.Cart.Count, vm.SelectedClient?.Name));
+        vm.SelectInvoiceCommand.Execute("1");
+        Assert.Equal((0, 0L), (vm.Cart.Count, vm.SelectedClient!.Id));
         var bill = (await Pos.Get(s, "api/sales/bills")).GetProperty("bills")[0];
         Assert.Equal("Klienti 55", bill.GetProperty("clientName").GetString());
         Assert.Equal("besa", bill.GetProperty("employeeName").GetString());

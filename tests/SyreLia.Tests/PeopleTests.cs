@@ -21,6 +21,10 @@ public class PeopleTests
 
         var vm = App.Services.GetRequiredService<ClientsViewModel>();
         await TestApp.WaitFor(() => vm.VisibleClients.Count == 50 && !vm.Loading);
+        // A refresh while the second page loads shows page 1 again, and paging goes on from it.
+        var paging = vm.LoadAsync();
+        await vm.RefreshCommand.ExecuteAsync(null);
+        await paging;
         await vm.LoadAsync();
 
         Assert.Equal(51, vm.VisibleClients.Count);
@@ -74,6 +78,10 @@ public class PeopleTests
         foreach (var n in new[] { "A", "B", "C", "D" }) await Setup.NewClientAsync(s, n);
         var vm = App.Services.GetRequiredService<ClientsViewModel>();
         await TestApp.WaitFor(() => vm.VisibleClients.Count == 4);
+        // A refresh shows the rows unticked, so it leaves nothing selected.
+        vm.VisibleClients[3].IsSelected = true; vm.UpdateSelectedClientsCommand.Execute(vm.VisibleClients[3]);
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.False(vm.DeleteButtonEnabled);
 
         await vm.DeleteClientCommand.ExecuteAsync(vm.VisibleClients[0]);
         foreach (var row in vm.VisibleClients.Take(2)) { row.IsSelected = true; vm.UpdateSelectedClientsCommand.Execute(row); }
@@ -90,7 +98,7 @@ public class PeopleTests
     [AvaloniaFact]
     public async Task A_unit_is_added_and_edited_with_a_city_from_the_list()
     {
-        var (main, _) = await Setup.StartAsync();
+        var (main, s) = await Setup.StartAsync();
         var vm = App.Services.GetRequiredService<UnitsViewModel>();
         var dlg = main.UnitDialog;
 
@@ -109,6 +117,16 @@ public class PeopleTests
         Setup.Click(dlg.SaveButton);
 
         await TestApp.WaitFor(() => !vm.Loading && vm.Units.Count == 1 && vm.Units[0].City == "Ferizaj");
+
+        // A refresh while the second page loads shows page 1 again, and paging goes on from it.
+        for (var i = 0; i < 50; i++) await Setup.NewUnitAsync(s, $"Njësia {i}");
+        await vm.RefreshCommand.ExecuteAsync(null);
+        var paging = vm.LoadAsync();
+        await vm.RefreshCommand.ExecuteAsync(null);
+        await paging;
+        Assert.Equal(50, vm.Units.Count);
+        await vm.LoadAsync();
+        Assert.Equal(51, vm.Units.Count);
     }
 
     [AvaloniaFact]
@@ -175,12 +193,16 @@ public class PeopleTests
         var vm = App.Services.GetRequiredService<EmployeesViewModel>();
         var dlg = main.NewEmployeeDialog;
         await TestApp.WaitFor(() => vm.Employees.Count == 4);
+        var ticked = vm.Employees.Single(e => e.Username == "dardan");
+        ticked.IsSelected = true; vm.UpdateSelectedEmployeesCommand.Execute(ticked);
 
         vm.EditEmployeeCommand.Execute(vm.Employees.Single(e => e.Username == "anila"));
         await TestApp.WaitFor(() => dlg.IsVisible && dlg.SaveButton.IsEnabled);
         dlg.UsernameBox.Text = "anila2";
         Setup.Click(dlg.SaveButton);
         await TestApp.WaitFor(() => !vm.Loading && vm.Employees.Any(e => e.Username == "anila2"));
+        // The reloaded rows show unticked, so the selection went with them.
+        Assert.False(vm.DeleteButtonEnabled || vm.SelectedEmployees.Any());
 
         await vm.DeleteEmployeeCommand.ExecuteAsync(vm.Employees.Single(e => e.Username == "besim"));
         foreach (var e in vm.Employees.Where(e => e.Username is "dardan" or "edona")) { e.IsSelected = true; vm.UpdateSelectedEmployeesCommand.Execute(e); }
@@ -188,6 +210,24 @@ public class PeopleTests
 
         Assert.Equal(["anila2"], vm.Employees.Select(e => e.Username));
         Assert.Equal(["anila2"], (await Setup.GetAsync<List<Employee>>(s, "api/employees?page=1")).Select(e => e.Username));
+    }
+
+    [AvaloniaFact]
+    public async Task Employees_list_pages_by_fifty_and_a_refresh_during_the_second_page_shows_page_one()
+    {
+        var (_, s) = await Setup.StartAsync();
+        var unit = await Setup.NewUnitAsync(s, "Pejë 1");
+        for (var i = 0; i < 51; i++)
+            await TestApp.Send(s, HttpMethod.Post, "api/employees", new { username = $"punonjes{i}", password = "password1", unitId = unit, type = 0 });
+        var vm = App.Services.GetRequiredService<EmployeesViewModel>();
+        await TestApp.WaitFor(() => vm.Employees.Count == 50 && !vm.Loading);
+
+        var paging = vm.LoadAsync();
+        await vm.RefreshCommand.ExecuteAsync(null);
+        await paging;
+        await vm.LoadAsync();
+
+        Assert.Equal(51, vm.Employees.Count);
     }
 
     [AvaloniaFact]

@@ -96,6 +96,11 @@ public class ProductsTests
         await vm.SelectAndUploadSpreadsheetCommand.ExecuteAsync(null);
         Assert.Contains("U anashkaluan 1 rresht jo valide: Rreshti 2: mungon kolona 'TVSH'", Notices(main));
         Assert.Null(await Get(s, "C1"));
+
+        // A name with a comma comes quoted, as spreadsheet programs write it.
+        File.WriteAllText(csv, "Kodi,\"Emri\",Cmimi Shitjes,Barkodi,TVSH,Njesia\nC2,\"Uje, \"\"i madh\"\"\",0.5,772,18%,Cope\n");
+        await vm.SelectAndUploadSpreadsheetCommand.ExecuteAsync(null);
+        Assert.Equal(["Uje, \"i madh\"", "772"], await Values(s, "C2", "Emri", "Barkodi"));
     }
 
     [AvaloniaFact]

@@ -87,6 +87,13 @@ public class UnitStockTests
         Assert.Equal("Njesia B", card.Units[1].UnitName);
         var stock = await shop.StockAsync();
         Assert.Equal(18.5m + 50 * 2, stock.Sum(g => g.Total));
+
+        // A line typed into while a save is on its way stays to be saved.
+        vm.StockGroups[1].Units[0].QuantityText = "3";
+        var saving = vm.SaveStockCommand.ExecuteAsync(null);
+        vm.StockGroups[2].Units[0].QuantityText = "4";
+        await saving;
+        Assert.True(vm.HasPendingChanges && vm.CanSave);
     }
 
     [AvaloniaFact]
@@ -162,6 +169,16 @@ public class UnitStockTests
 
         Assert.Empty(await shop.StockAsync());
         Assert.True(vm.CanImport);
+
+        // New links whose dry run the server refuses leave nothing to import: here the session
+        // moved meanwhile to another business, which has no such unit.
+        var changing = vm.ChangeLinksCommand.ExecuteAsync(null);
+        links = await LinkDialogAsync(main);
+        links.Rows[0].Selected = links.Options.Single(o => o.Id == shop.UnitA);
+        await TestApp.SignUpOwnerAsync();
+        Continue(main);
+        await changing;
+        Assert.False(vm.HasPreview || vm.CanImport);
     }
 
     [AvaloniaFact]
