@@ -18,6 +18,7 @@ public partial class NewClientDialog : UserControl
     private MainWindow? _mainWindow;
     private TaskCompletionSource<bool>? _tcs;
     private long? _editingClientId;
+    private bool _isSaving;
 
     public NewClientDialog()
     {
@@ -70,6 +71,8 @@ public partial class NewClientDialog : UserControl
     /// </summary>
     private async void OnSaveClick(object? sender, RoutedEventArgs e)
     {
+        // A save already waiting for the server is not sent again, e.g. by a second Enter.
+        if (_isSaving) return;
         // Checks run in this order and stop at the first blank field, so only one error message
         // shows at a time.
         if (!RequireField("Emri", NameBox.Text)) return;
@@ -92,6 +95,7 @@ public partial class NewClientDialog : UserControl
             UniqueNumber = UniqueNumberBox.Text.Trim()
         };
 
+        _isSaving = true;
         try
         {
             // A null id means create, sent as POST to the collection. Otherwise the client is
@@ -103,7 +107,7 @@ public partial class NewClientDialog : UserControl
             // The dialog stays open on any failure below and the task is left pending, so the user
             // can retry or cancel. The factory builds a fresh message, since a 401 retry cannot
             // resend one already sent.
-            var response = await Session.FetchWithAuthAsync(() =>
+            using var response = await Session.FetchWithAuthAsync(() =>
                 new HttpRequestMessage(method, path) { Content = JsonContent.Create(values) });
 
             if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
@@ -179,6 +183,10 @@ public partial class NewClientDialog : UserControl
                 Expiration = TimeSpan.FromSeconds(8)
             });
             Logger.Error(ex.Message);
+        }
+        finally
+        {
+            _isSaving = false;
         }
     }
 

@@ -80,6 +80,7 @@ namespace SyreLia.Views
             {
                 UnitPanel.IsVisible = false;
                 TypePanel.IsVisible = false;
+                PasswordHint.IsVisible = _isEditMode;
 
                 if (_isEditMode && _existingEmployee is not null)
                     UsernameBox.Text = _existingEmployee.Username;
@@ -459,12 +460,12 @@ namespace SyreLia.Views
         }
 
         /// <summary>
-        /// Enter runs the same path as the Save button, and the key event is still passed on to the
-        /// base class.
+        /// Enter runs the same path as the Save button, only while that button is enabled, and the
+        /// key event is still passed on to the base class.
         /// </summary>
         protected override void OnKeyDown(KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && SaveButton.IsEnabled)
                 OnSaveClick(this, new RoutedEventArgs());
             base.OnKeyDown(e);
         }

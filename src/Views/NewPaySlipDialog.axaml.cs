@@ -24,6 +24,7 @@ public partial class NewPaySlipDialog : UserControl
     private readonly ObservableCollection<ClientDto> _clients = new();
     private ClientDto? _selectedClient;
     private ClientDto? _editingClient;
+    private long? _editingId;
     private bool _isSaving;
     private ObservableCollection<POSCartLine>? _cart;
     private int _page = 1;
@@ -51,6 +52,7 @@ public partial class NewPaySlipDialog : UserControl
         _cart = cart;
         ProductsList.ItemsSource = _cart;
         _editingClient = existing?.Client;
+        _editingId = existing?.Id;
 
         TitleText.Text = existing == null ? "Fletëpagesë e re" : "Ndrysho fletëpagesën";
         NameBox.Text = existing?.Client.Name ?? "";
@@ -340,9 +342,10 @@ public partial class NewPaySlipDialog : UserControl
         }
 
         var isNew = _editingClient == null;
-        // POST creates a slip; PATCH is used when the dialog was opened for an existing slip.
+        // POST creates a slip; PATCH, on the slip's own path, is used when the dialog was opened
+        // for an existing slip.
         var method = isNew ? HttpMethod.Post : HttpMethod.Patch;
-        var url = isEmployee ? "api/payslips/employee" : "api/payslips";
+        var url = (isEmployee ? "api/payslips/employee" : "api/payslips") + (isNew ? "" : $"/{_editingId}");
 
         _isSaving = true;
 

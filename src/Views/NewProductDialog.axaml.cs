@@ -479,9 +479,10 @@ public partial class NewProductDialog : UserControl
     protected override void OnKeyDown(KeyEventArgs e)
     {
         // Enter to save
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && SaveButton.IsEnabled)
         {
-            // Enter runs the same validation and send as the Save button.
+            // Enter runs the same validation and send as the Save button, and like it not while
+            // a save is under way.
             OnSaveClick(this, new RoutedEventArgs());
         }
 

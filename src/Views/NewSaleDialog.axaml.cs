@@ -107,7 +107,7 @@ public partial class NewSaleDialog : UserControl
             await Task.Delay(500, _codeBoxDebounceCts.Token);
             // The product endpoint depends on the mode passed to ShowAsync.
             var endpoint =  _isManager ? $"api/products/employee/{_codeBox.Text}" : $"api/products/{_codeBox.Text}";
-            var res = await Session.FetchWithAuthAsync(() => new HttpRequestMessage(HttpMethod.Get,endpoint));
+            var res = await Session.FetchWithAuthAsync(() => new HttpRequestMessage(HttpMethod.Get,endpoint), _codeBoxDebounceCts.Token);
             if (res.StatusCode == HttpStatusCode.NotFound)
             {
                 ShowError("Produkti nuk u gjet");
@@ -129,7 +129,12 @@ public partial class NewSaleDialog : UserControl
             _buyingPriceBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.BuyingPrice, out var rawBuyingPrice) ? rawBuyingPrice?.ToString() : "";
             _currencyBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.Currency, out var rawCurrencyPrice) ? rawCurrencyPrice?.ToString() : "";
         }
-        catch (TaskCanceledException) { } // validation was cancelled by next keystroke
+        catch (OperationCanceledException) { } // validation was cancelled by next keystroke
+        catch (Exception ex)
+        {
+            ShowError("Diqka shkoi gabim.");
+            Logger.Error(ex.Message);
+        }
     }
 
     private static TextBlock CreateLabel(string text)
@@ -365,11 +370,11 @@ public partial class NewSaleDialog : UserControl
                 var status = res.StatusCode;
                 Logger.HttpError(method,path,status.ToString(),errorContent);
             }
-            else if (res.StatusCode == HttpStatusCode.InternalServerError)
+            else if (!res.IsSuccessStatusCode)
             {
                 _mainWindow._notificationManager.Show(new Notification()
                 {
-                    Title = "Gabim", Message = "Gabim në server.", Type = NotificationType.Error,
+                    Title = "Gabim", Message = res.StatusCode == HttpStatusCode.InternalServerError ? "Gabim në server." : "Diqka shkoi gabim. Provo përsëri.", Type = NotificationType.Error,
                     Expiration = TimeSpan.FromSeconds(8)
                 });
             }
@@ -392,8 +397,11 @@ public partial class NewSaleDialog : UserControl
         }
         catch(Exception all)
         {
-            ErrorText.Text = "Diqka shkoi gabim.";
-            ErrorText.IsVisible = true;
+            _mainWindow._notificationManager.Show(new Notification()
+            {
+                Title = "Gabim", Message = "Diqka shkoi gabim.", Type = NotificationType.Error,
+                Expiration = TimeSpan.FromSeconds(8)
+            });
             Logger.Error(all.Message);
         }
         _tcs?.TrySetResult(result);

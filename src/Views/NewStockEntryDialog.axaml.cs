@@ -138,6 +138,8 @@ public partial class NewStockEntryDialog : UserControl
             return;
 
         _selected = item;
+        // A search still pending for older text must not refill the list over this pick.
+        _searchCts?.Cancel();
 
         // Setting the text to the picked name would otherwise start a new search and clear the
         // selection just made.

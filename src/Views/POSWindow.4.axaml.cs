@@ -147,6 +147,7 @@ public partial class POSWindow : Window, IDialogHost
 
     protected override void OnLoaded(RoutedEventArgs e)
     {
+        base.OnLoaded(e);
         SyncTitleBar();
 
         // Background priority runs the navigation after pending layout and input work, once

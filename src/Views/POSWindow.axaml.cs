@@ -401,8 +401,9 @@ public partial class POSWindow : Window, IDialogHost
         if (sender is not CheckBox checkBox || checkBox.DataContext is not BillListItemDto bill)
             return;
         // Only a focused checkbox is a user click; the handler also fires when IsChecked changes
-        // from a binding or list recycling, and those must not send a PATCH.
-        if (!checkBox.IsFocused)
+        // from a binding or list recycling, and those must not send a PATCH. Such a change, like
+        // the rollback below while the box keeps its focus, already matches the bill's flag.
+        if (!checkBox.IsFocused || checkBox.IsChecked == bill.ExportedToSpreadSheet)
             return;
         // A response already at hand would finish this handler inside the click, before the
         // click's two-way binding writes IsChecked back and undoes the rollback below.

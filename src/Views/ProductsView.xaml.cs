@@ -10,10 +10,8 @@ namespace SyreLia.Views;
 
 public partial class ProductsView : UserControl
 {
-    public ProductsView ()
+    public ProductsView () : this(App.Services)
     {
-        InitializeComponent ();
-
         AddHandler(
             KeyDownEvent,
             HandleGlobalKeyDown,

@@ -132,7 +132,7 @@ public partial class VerifyPasswordDialog : UserControl
 
     private void OnPasswordKeyDown(object sender, KeyEventArgs e)
     {
-        // Enter runs the same path as the Verify button.
-        if (e.Key == Key.Enter) OnVerifyClick(sender, e);
+        // Enter runs the same path as the Verify button, and like it not while a check is pending.
+        if (e.Key == Key.Enter && VerifyButton.IsEnabled) OnVerifyClick(sender, e);
     }
 }

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -190,6 +191,29 @@ public class POSTests
         await TestApp.WaitFor(() => vm.Cart.Count == 0);
         var bill = (await Pos.Get(s, "api/sales/bills")).GetProperty("bills")[0];
         Assert.True(bill.GetProperty("exportedToSpreadSheet").GetBoolean());
+    }
+
+    [AvaloniaFact]
+    public async Task An_exported_tick_the_server_refuses_is_rolled_back_without_being_sent_again()
+    {
+        var s = await Pos.SignUpAsync();
+        var shop = await Pos.Unit(s, "Qendra");
+        await Pos.Products(s, ("A1", "1.00", "Cope"));
+        await Pos.Stock(s, shop, ("A1", 1));
+        var (w, vm) = await Pos.OpenAsync();
+        await Pos.Add(vm, "A1");
+        Assert.True(await vm.CompleteBillAsync(PaymentType.Card, unitId: shop));
+        vm.SelectInvoiceCommand.Execute("list");
+        await TestApp.WaitFor(() => vm.Bills.Count == 1 && !vm.BillsLoading);
+        await TestApp.Send(s, HttpMethod.Delete, $"api/sales/bills/{vm.Bills[0].Id}");
+
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        SalesTests.Tick(w, vm.Bills[0].Id);
+        await TestApp.WaitFor(() => Pos.Notices(w).Contains("Fatura nuk ekziston."));
+        await Task.Delay(500); // time for a PATCH the rollback would send
+        await TestApp.WaitFor(() => true);
+        Assert.Single(Pos.Notices(w), "Fatura nuk ekziston.");
+        Assert.False(vm.Bills[0].ExportedToSpreadSheet);
     }
 }
 

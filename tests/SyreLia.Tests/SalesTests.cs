@@ -83,6 +83,25 @@ public class SalesTests
     }
 
     [AvaloniaFact]
+    public async Task New_sale_after_the_sign_in_ended_shows_the_failed_lookup_and_the_refused_sale_as_errors()
+    {
+        var main = await ShowMainAsync();
+        await Shop.OpenAsync();
+        var vm = App.Services.GetRequiredService<SalesViewModel>();
+        var dialog = main.NewSaleDialog;
+
+        var shown = vm.ShowNewSaleFormCommand.ExecuteAsync(null);
+        await App.Services.GetRequiredService<SessionService>().LogOutAsync();
+        Field<TextBox>(dialog, SpreadSheetColumns.CodeOrBarcode).Text = "K1";
+        await TestApp.WaitFor(() => dialog.ErrorText.Text == "Diqka shkoi gabim.");
+        Field<TextBox>(dialog, SpreadSheetColumns.Quantity).Text = "3";
+        Field<ComboBox>(dialog, "Mënyra pagesës").SelectedItem = nameof(PaymentType.Cash);
+        dialog.SaveButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestApp.WaitFor(() => shown.IsCompleted && Shows(main, "Diqka shkoi gabim. Provo përsëri."));
+        Assert.False(Shows(main, "Shitja u shtua me sukses."));
+    }
+
+    [AvaloniaFact]
     public async Task Bills_list_pages_by_50()
     {
         var shop = await Shop.OpenAsync();
@@ -222,7 +241,7 @@ public class SalesTests
     }
 
     /// <summary>A user's mouse click on the bill's "exported" box.</summary>
-    static void Tick(BillsView view, long bill)
+    internal static void Tick(Control view, long bill)
     {
         var box = view.GetVisualDescendants().OfType<CheckBox>().Single(b => b.DataContext is BillListItemDto d && d.Id == bill);
         var window = (Window)TopLevel.GetTopLevel(box)!;
@@ -261,8 +280,7 @@ public class SalesTests
         PaymentType payment, string? client)
     {
         var dialog = main.NewSaleDialog;
-        T Field<T>(string label) where T : Control => (T)dialog.FieldsPanel.Children.OfType<StackPanel>()
-            .First(r => r.Children[0] is TextBlock t && t.Text == label).Children[1];
+        T Field<T>(string label) where T : Control => SalesTests.Field<T>(dialog, label);
 
         var shown = vm.ShowNewSaleFormCommand.ExecuteAsync(null);
         var clients = Field<ComboBox>("Klienti");
@@ -280,6 +298,10 @@ public class SalesTests
         await TestApp.WaitFor(() => shown.IsCompleted);
         return name.Text;
     }
+
+    /// <summary>The new-sale dialog's field under the label.</summary>
+    static T Field<T>(NewSaleDialog dialog, string label) where T : Control => (T)dialog.FieldsPanel.Children.OfType<StackPanel>()
+        .First(r => r.Children[0] is TextBlock t && t.Text == label).Children[1];
 }
 
 /// <summary>
