@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -213,10 +212,10 @@ public class POSTests
         await Pos.Add(vm, "A1");
         Assert.True(await vm.CompleteBillAsync(PaymentType.Card, unitId: shop));
         vm.SelectInvoiceCommand.Execute("list");
-        await TestApp.WaitFor(() => vm.Bills.Count == 1 && !vm.BillsLoading);
+        await TestApp.WaitFor(() => vm.Bills.Count == 1 && !vm.BillsLoading
+            && w.GetVisualDescendants().OfType<CheckBox>().Any(b => b.DataContext == vm.Bills[0] && b.Bounds.Width > 0));
         await TestApp.Send(s, HttpMethod.Delete, $"api/sales/bills/{vm.Bills[0].Id}");
 
-        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
         SalesTests.Tick(w, vm.Bills[0].Id);
         await TestApp.WaitFor(() => Pos.Notices(w).Contains("Fatura nuk ekziston."));
         await Task.Delay(500); // time for a PATCH the rollback would send
