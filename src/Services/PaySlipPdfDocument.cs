@@ -13,19 +13,19 @@ public sealed class PaySlipPdfDocument : IDocument
 {
     private const int MinRows = 6;
     private const float PriceWidth = 80;
-    private readonly PaySlipPdfData _d;
+    private readonly PaySlipPdfData _data;
     private readonly byte[]? _logo;
     private string CompanyName { get; set; } = string.Empty;
     private string CompanyPhone { get; set; } = string.Empty;
 
     public PaySlipPdfDocument(PaySlipPdfData data, byte[]? logo = null)
     {
-        _d = data;
+        _data = data;
         _logo = logo;
         CompanyName = data.BusinessName;
     }
 
-    public DocumentMetadata GetMetadata() => new() { Title = $"Fletëpagesa {_d.Slip.Id}" };
+    public DocumentMetadata GetMetadata() => new() { Title = $"Fletëpagesa {_data.Slip.Id}" };
 
     public void Compose(IDocumentContainer container)
     {
@@ -50,7 +50,7 @@ public sealed class PaySlipPdfDocument : IDocument
                 if (_logo is { Length: > 0 }) e.Height(40).Image(_logo).FitHeight();
                 else e.Text(CompanyName).FontSize(24).Bold();
             });
-            row.RelativeItem().AlignCenter().AlignMiddle().Text(_d.Slip.UnitName ?? "").FontSize(14);
+            row.RelativeItem().AlignCenter().AlignMiddle().Text(_data.Slip.UnitName ?? "").FontSize(14);
             // Nothing in this class assigns CompanyPhone, so it renders as an empty string.
             row.RelativeItem().AlignRight().AlignMiddle().Text(CompanyPhone).FontSize(10);
         });
@@ -58,7 +58,7 @@ public sealed class PaySlipPdfDocument : IDocument
 
     private void Body(IContainer c)
     {
-        var s = _d.Slip;
+        var s = _data.Slip;
         // Counts whole calendar days, ignoring time of day; a finish date before the order date
         // clamps to 0, which leaves the delivery field blank.
         var days = Math.Max(0, (s.ExpectedFinishDate.Date - s.OrderDate.Date).Days);
@@ -66,13 +66,13 @@ public sealed class PaySlipPdfDocument : IDocument
         {
             col.Spacing(16);
             col.Item().Element(e => Field(e, "Emri Mbiemri:", s.ClientName));
-            col.Item().Element(e => Field(e, "Qyteti:", _d.City));
-            col.Item().Element(e => Field(e, "Adresa:", _d.Address));
-            col.Item().Element(e => Field(e, "Telefoni:", _d.Phone));
+            col.Item().Element(e => Field(e, "Qyteti:", _data.City));
+            col.Item().Element(e => Field(e, "Adresa:", _data.Address));
+            col.Item().Element(e => Field(e, "Telefoni:", _data.Phone));
 
             col.Item().PaddingTop(4).Element(ItemsTable);
 
-            col.Item().Element(e => Field(e, "Pershkrimi:", _d.Description));
+            col.Item().Element(e => Field(e, "Pershkrimi:", _data.Description));
 
             col.Item().PaddingTop(10).AlignCenter().Width(280).Column(t =>
             {
@@ -80,12 +80,12 @@ public sealed class PaySlipPdfDocument : IDocument
                 t.Item().Element(e => Field(e, "TOTALI:", Money(s.Total), bold: true));
                 // Clamped at zero so an overpaying deposit never shows a negative balance; Total
                 // 100, Deposit 120 gives 0.
-                var remaining = Math.Max(0, s.Total - _d.Deposit);
+                var remaining = Math.Max(0, s.Total - _data.Deposit);
                 // A zero total never counts as paid, so an empty slip leaves the deposit field
                 // blank rather than marked paid.
-                var fullyPaid = s.Total > 0 && _d.Deposit >= s.Total;
+                var fullyPaid = s.Total > 0 && _data.Deposit >= s.Total;
                 t.Item().Element(e => Field(e, "Paradhenie:",
-                    fullyPaid ? "E paguar" : _d.Deposit > 0 ? Money(_d.Deposit) : null));
+                    fullyPaid ? "E paguar" : _data.Deposit > 0 ? Money(_data.Deposit) : null));
                 t.Item().Element(e => Field(e, "Mbetje:",
                     remaining > 0 ? Money(remaining) : null));
             });
@@ -116,11 +116,11 @@ public sealed class PaySlipPdfDocument : IDocument
 
             // Always draws at least MinRows lines so the slip keeps its height; with 2 products,
             // rows 3 to 6 are blank ruled lines.
-            var rows = Math.Max(MinRows, _d.Products.Count);
+            var rows = Math.Max(MinRows, _data.Products.Count);
             for (var i = 0; i < rows; i++)
             {
                 // Indexes past the product count map to null and render as empty cells.
-                var p = i < _d.Products.Count ? _d.Products[i] : null;
+                var p = i < _data.Products.Count ? _data.Products[i] : null;
                 // ShowEntire keeps each product line whole, so a page break never splits its text
                 // from its rule.
                 t.Item().ShowEntire().PaddingTop(10).BorderBottom(0.7f).Row(r =>
