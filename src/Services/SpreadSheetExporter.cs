@@ -75,7 +75,7 @@ public static class SpreadSheetExporter
         using var workbook = new HSSFWorkbook(templateStream);
 
         var sheet = workbook.GetSheet("Sheet1") ?? workbook.CreateSheet("Sheet1");
-        var brandByCode = workbook.GetSheet("Sheet2") ?? workbook.CreateSheet("Sheet2");
+        var namesByCode = workbook.GetSheet("Sheet2") ?? workbook.CreateSheet("Sheet2");
 
         ClearRows(sheet, 1);
 
@@ -90,18 +90,18 @@ public static class SpreadSheetExporter
             row.CreateCell(4).SetCellValue(line.Vat);
         }
 
-        ClearRows(brandByCode, 0);
+        ClearRows(namesByCode, 0);
 
         var codeRow = 0;
         foreach (var line in cart)
         {
-            var row = brandByCode.CreateRow(codeRow++);
+            var row = namesByCode.CreateRow(codeRow++);
 
             row.CreateCell(0).SetCellValue(line.Code);
             row.CreateCell(1).SetCellValue(line.Name);
         }
         
-        workbook.SetSheetHidden(workbook.GetSheetIndex(brandByCode), true);
+        workbook.SetSheetHidden(workbook.GetSheetIndex(namesByCode), true);
         
         await using var output = File.Create(next);
         workbook.Write(output, false);
