@@ -198,14 +198,12 @@ public partial class SessionService(
             // tell the account kind apart.
             if (IsEmployee)
             {
-                var employeeSession = await response.Content.ReadFromJsonAsync<EmployeeSessionInfo>();
-                EmployeeSession = employeeSession;
+                EmployeeSession = await response.Content.ReadFromJsonAsync<EmployeeSessionInfo>();
                 Session = null;
             }
             else
             {
-                var session = await response.Content.ReadFromJsonAsync<SessionInfo>();
-                Session = session;
+                Session = await response.Content.ReadFromJsonAsync<SessionInfo>();
                 EmployeeSession = null;
             }
         }
