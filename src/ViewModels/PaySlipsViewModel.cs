@@ -38,7 +38,7 @@ public partial class PaySlipsViewModel : ObservableObject
     [ObservableProperty] private DateTimeOffset? _fromDate;
     [ObservableProperty] private DateTimeOffset? _toDate;
 
-    private const int SaerchDebounceMs = 300;
+    private const int SearchDebounceMs = 300;
     private CancellationTokenSource? _searchCts;
     [ObservableProperty] private string _searchQuery = string.Empty;
     [ObservableProperty] private bool _loading;
@@ -175,7 +175,7 @@ public partial class PaySlipsViewModel : ObservableObject
         {
             // Cancelling the token makes the delay throw OperationCanceledException, which is
             // caught below, so a superseded search never reloads.
-            await Task.Delay(SaerchDebounceMs, cts.Token);
+            await Task.Delay(SearchDebounceMs, cts.Token);
             ReloadFromFilter();
         }
         catch (OperationCanceledException)
