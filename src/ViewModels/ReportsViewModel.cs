@@ -17,7 +17,7 @@ namespace SyreLia.ViewModels;
 
 public partial class ReportsViewModel : ObservableObject
 {
-    // ✅ UI bindings (date only)
+    // UI bindings (date only)
     [ObservableProperty]
     private DateTimeOffset? fromDate;
 
@@ -90,7 +90,7 @@ public partial class ReportsViewModel : ObservableObject
     }
     [RelayCommand]
     public async Task Generate ()
-    { // ✅ Fix local time
+    {
         // Both dates are truncated to midnight so the pickers hold only the day and the time part
         // is never sent.
         if (FromDate is not null) {
