@@ -232,12 +232,12 @@ public partial class SalesViewModel : ObservableObject
 
             productDate = productDate.ToLocalTime();
 
-            var secondDate = productDate.ToString("dd/MM/yyyy");
+            var createdAt = productDate.ToString("dd/MM/yyyy");
 
             list.Add(new SalesRowDisplay
             {
                 Id = product?.Id ?? 0,
-                CreatedAt = secondDate,
+                CreatedAt = createdAt,
 
                 OrderNumber = Convert.ToUInt64(number),
 
