@@ -23,7 +23,7 @@ public partial class UnitStockViewModel : ObservableObject
     /// </summary>
     private const int BatchSize = 50;
     private const int MaxSkippedLinesShown = 200;
-    private const string Endpoint = "api/products/unit-stock/import";
+    private const string ImportEndpoint = "api/products/unit-stock/import";
 
     private readonly SessionService _session;
     private readonly LookupService _lookup;
@@ -242,7 +242,7 @@ public partial class UnitStockViewModel : ObservableObject
         }
 
         var priceText = Read("Cmimi Shitjes");
-        var price = decimal.TryParse(priceText, NumberStyles.Number, CultureInfo.InvariantCulture, out var p2) ? p2 : 0m;
+        var price = decimal.TryParse(priceText, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0m;
         return new StockProductItem(p.Id, Read("Emri"), Read("Kodi"), Read("Barkodi"), price);
     }
 
@@ -590,7 +590,7 @@ public partial class UnitStockViewModel : ObservableObject
             };
 
             var response = await _session.FetchWithAuthAsync(() =>
-                new HttpRequestMessage(HttpMethod.Post, Endpoint) { Content = JsonContent.Create(payload) });
+                new HttpRequestMessage(HttpMethod.Post, ImportEndpoint) { Content = JsonContent.Create(payload) });
 
             if (!response.IsSuccessStatusCode)
             {
@@ -654,7 +654,7 @@ public partial class UnitStockViewModel : ObservableObject
                     ? $"Kontrolli dështoi në grupin {batchNum}/{totalBatches}"
                     : $"Ngarkimi dështoi në grupin {batchNum}/{totalBatches}. Mund ta provoni përsëri, ngarkimi është i sigurt.",
                     NotificationType.Error);
-                Logger.HttpError(HttpMethod.Post.ToString(), Endpoint, response.StatusCode.ToString(), body);
+                Logger.HttpError(HttpMethod.Post.ToString(), ImportEndpoint, response.StatusCode.ToString(), body);
                 break;
         }
     }
