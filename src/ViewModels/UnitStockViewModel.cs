@@ -964,10 +964,9 @@ public partial class UnitStockViewModel : ObservableObject
             }).ToList();
 
             var totalsByProduct = new Dictionary<long, decimal>();
-            const int chunkSize = BatchSize;
-            for (var offset = 0; offset < items.Count; offset += chunkSize)
+            for (var offset = 0; offset < items.Count; offset += BatchSize)
             {
-                var chunk = items.Skip(offset).Take(chunkSize).ToList();
+                var chunk = items.Skip(offset).Take(BatchSize).ToList();
                 var response = await _session.FetchWithAuthAsync(() =>
                     new HttpRequestMessage(HttpMethod.Put, "api/products/unit-stock")
                     {
