@@ -277,8 +277,8 @@ public partial class POSViewModel : ObservableObject
                 Clients.Add(client);
 
             _clientsPage++;
-            // A page shorter than SearchPageSize is treated as the last page.
-            if (clients.Count < SearchPageSize)
+            // A page shorter than PageSize is treated as the last page.
+            if (clients.Count < PageSize)
                 _hasMoreClients = false;
         }
         catch (Exception ex)
@@ -359,7 +359,7 @@ public partial class POSViewModel : ObservableObject
 
     private CancellationTokenSource? _productSearchCts;
     private CancellationTokenSource? _billSearchDebounceCts;
-    private const int SearchPageSize = 50;
+    private const int PageSize = 50;
     private int _billsPage = 1;
     private bool _hasMoreBills = true;
     private bool _billsResetPending;
@@ -512,7 +512,7 @@ public partial class POSViewModel : ObservableObject
             BillsTotal = Math.Round(BillsTotal + body.Bills.Sum(b => b.Total), 2);
 
             _billsPage++;
-            if (body.Bills.Count < SearchPageSize)
+            if (body.Bills.Count < PageSize)
                 _hasMoreBills = false;
         }
         catch (Exception ex)
@@ -626,9 +626,9 @@ public partial class POSViewModel : ObservableObject
             foreach (var item in found)
                 ProductSearchResults.Add(CreateSearchItem(item));
 
-            // A full page of SearchPageSize (50) results means more may follow. A shorter page
+            // A full page of PageSize (50) results means more may follow. A shorter page
             // ends paging for this query.
-            _searchHasMore = found.Count >= SearchPageSize;
+            _searchHasMore = found.Count >= PageSize;
             _searchPage++;
 
             IsProductSearchEmpty = ProductSearchResults.Count == 0;
