@@ -938,9 +938,9 @@ public partial class POSViewModel : ObservableObject
         {
             var payload = new
             {
-                ClientId = SelectedClient?.Id == 0 ? null : (long?)SelectedClient?.Id,
+                ClientId = SelectedClient?.Id == 0 ? null : SelectedClient?.Id,
                 EmployeeId = _employeeId,
-                UnitId = (long?)_unitId ?? unitId,
+                UnitId = _unitId ?? unitId,
                 // True once the cart was exported to the spreadsheet.
                 Exported = IsCartExported,
                 CashAmount = paymentType == PaymentType.Combined ? (decimal?)cashAmount : null,
