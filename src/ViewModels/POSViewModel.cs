@@ -417,8 +417,7 @@ public partial class POSViewModel : ObservableObject
     {
         _billSearchDebounceCts?.Cancel();
         _billSearchDebounceCts = new CancellationTokenSource();
-        var token = _billSearchDebounceCts.Token;
-        _ = DebounceReloadBillsAsync(token);
+        _ = DebounceReloadBillsAsync(_billSearchDebounceCts.Token);
     }
 
     partial void OnBillExportFilterChanged(string value)
