@@ -74,8 +74,7 @@ public partial class CashRegisterViewModel : ObservableObject
                 return;
             }
 
-            var data = await res.Content.ReadFromJsonAsync<CashRegisterSummary>();
-            Summary = data;
+            Summary = await res.Content.ReadFromJsonAsync<CashRegisterSummary>();
         }
         catch (HttpRequestException)
         {
@@ -137,8 +136,7 @@ public partial class CashRegisterViewModel : ObservableObject
 
             if (res.IsSuccessStatusCode)
             {
-                var data = await res.Content.ReadFromJsonAsync<CashRegisterSummary>();
-                Summary = data;
+                Summary = await res.Content.ReadFromJsonAsync<CashRegisterSummary>();
                 AmountText = string.Empty;
                 Note = string.Empty;
                 Success = successMessage;
