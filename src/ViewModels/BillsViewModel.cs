@@ -78,8 +78,6 @@ namespace SyreLia.ViewModels
             }
         }
 
-        private readonly int PageSize = BatchSize;
-
         [ObservableProperty] private Employee? selectedEmployee;
         [ObservableProperty] private Unit? selectedUnit;
         [ObservableProperty] private bool loading;
@@ -205,7 +203,7 @@ namespace SyreLia.ViewModels
             var query = new List<string>
             {
                 $"page={Page}",
-                $"pageSize={PageSize}",
+                $"pageSize={BatchSize}",
             };
 
             // Invariant culture keeps the date digits and separators independent of the user's
