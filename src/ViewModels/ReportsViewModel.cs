@@ -245,15 +245,6 @@ public partial class ReportsViewModel : ObservableObject
 
     private SalesReportBody BuildFilter ()
     {
-        PaymentType? paymentType;
-        long? employeeId;
-        long? billUnitId;
-
-        paymentType = SelectedPaymentMethod?.Value;
-        employeeId = SelectedEmployee?.Value;
-        billUnitId = SelectedUnit?.Value;
-
-
         // An inverted range is collapsed to the single day of To, so 10th to 5th becomes 5th to
         // 5th.
         if (FromDate.HasValue && ToDate.HasValue && FromDate.Value.Date > ToDate.Value.Date) {
@@ -272,9 +263,9 @@ public partial class ReportsViewModel : ObservableObject
         {
             From = dateFrom,
             To = dateTo,
-            PaymentType = paymentType,
-            EmployeeId = employeeId,
-            UnitId = billUnitId,
+            PaymentType = SelectedPaymentMethod?.Value,
+            EmployeeId = SelectedEmployee?.Value,
+            UnitId = SelectedUnit?.Value,
             OnlyDiscounted = OnlyDiscounted,
             ShowItems = ShowItems
         };
