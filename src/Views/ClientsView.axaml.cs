@@ -9,7 +9,6 @@ namespace SyreLia.Views;
 
 public partial class ClientsView : UserControl
 {
-    // ✅ 1. Declare the direct model reference
     private readonly ClientsViewModel _vm;
     private readonly MainWindow _mainWindow;
 
@@ -18,7 +17,6 @@ public partial class ClientsView : UserControl
         // Sync horizontal scrolling between header and body
         if (sender is ScrollViewer scrollViewer)
         {
-            // 1. Sync horizontal scrolling
             if (HeaderScrollViewer != null)
             {
                 // The body drives the header's horizontal offset; the header keeps its own Y
@@ -28,7 +26,6 @@ public partial class ClientsView : UserControl
                     HeaderScrollViewer.Offset.Y);
             }
 
-            // 2. Proactive Infinite Scroll Check
             var verticalOffset = scrollViewer.Offset.Y;
             var viewportHeight = scrollViewer.Bounds.Height;
             // Example: with extent 1000 and viewport 400, a fetch starts once the offset reaches

@@ -73,9 +73,9 @@ public partial class NewSaleDialog : UserControl
     private void BuildFixedFields()
     {
         _codeBox = AddTextRow(SpreadSheetColumns.CodeOrBarcode);
-        _codeBox.TextChanged += HandleCodeBoxChange; // your debounce handler
+        _codeBox.TextChanged += HandleCodeBoxChange;
         _nameBox =  AddTextRow(SpreadSheetColumns.Name, enabled: false);
-        _quantityBox = AddTextRow(SpreadSheetColumns.Quantity); // your quantity input
+        _quantityBox = AddTextRow(SpreadSheetColumns.Quantity);
         _salesPriceBox = AddTextRow(SpreadSheetColumns.SalesPrice, enabled: false);
         _descriptionBox  = AddTextRow(SpreadSheetColumns.Description, multiline: true, enabled: false);
         _buyingPriceBox = AddTextRow(SpreadSheetColumns.BuyingPrice, enabled: false);
