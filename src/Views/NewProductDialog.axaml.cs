@@ -335,10 +335,7 @@ public partial class NewProductDialog : UserControl
                 if (errorText.StartsWith("Diqka shkoi gabim"))
                 {
                     var bodyText = await response.Content.ReadAsStringAsync();
-                    var method = HttpMethod.Post.ToString();
-                    var endpoint = "api/products";
-                    var status = response.StatusCode.ToString();
-                    Logger.HttpError(method, endpoint, status, bodyText);
+                    Logger.HttpError(HttpMethod.Post.ToString(), "api/products", response.StatusCode.ToString(), bodyText);
                 }
 
                 return;

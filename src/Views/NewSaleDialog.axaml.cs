@@ -365,10 +365,7 @@ public partial class NewSaleDialog : UserControl
                     Title = "Gabim", Message = "Kërkesa juaj është gabim.", Type = NotificationType.Error,
                     Expiration = TimeSpan.FromSeconds(8)
                 });
-                var method = HttpMethod.Post.ToString();
-                var path = endpoint;
-                var status = res.StatusCode;
-                Logger.HttpError(method,path,status.ToString(),errorContent);
+                Logger.HttpError(HttpMethod.Post.ToString(), endpoint, res.StatusCode.ToString(), errorContent);
             }
             else if (!res.IsSuccessStatusCode)
             {
