@@ -209,10 +209,10 @@ public partial class NewPaySlipDialog : UserControl
     /// </summary>
     private void OnClientClick(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Button { Tag: long Id })
+        if (sender is not Button { Tag: long id })
             return;
 
-       _selectedClient = _clients.FirstOrDefault(c => c.Id == Id);
+       _selectedClient = _clients.FirstOrDefault(c => c.Id == id);
 
         NameBox.IsEnabled = false;
         NameBox.Text = _selectedClient!.Name;

@@ -127,7 +127,7 @@ public partial class NewSaleDialog : UserControl
             _quantityUnitCombo.SelectedItem = productData.Data.TryGetValue(SpreadSheetColumns.QuantityUnit, out var rawQuantityUnit) ? rawQuantityUnit?.ToString() : "";
             _descriptionBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.Description, out var rawDescription) ? rawDescription?.ToString() : "";
             _buyingPriceBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.BuyingPrice, out var rawBuyingPrice) ? rawBuyingPrice?.ToString() : "";
-            _currencyBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.Currency, out var rawCurrencyPrice) ? rawCurrencyPrice?.ToString() : "";
+            _currencyBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.Currency, out var rawCurrency) ? rawCurrency?.ToString() : "";
         }
         catch (OperationCanceledException) { } // validation was cancelled by next keystroke
         catch (Exception ex)
@@ -392,14 +392,14 @@ public partial class NewSaleDialog : UserControl
                 }
             }
         }
-        catch(Exception all)
+        catch(Exception ex)
         {
             _mainWindow._notificationManager.Show(new Notification()
             {
                 Title = "Gabim", Message = "Diqka shkoi gabim.", Type = NotificationType.Error,
                 Expiration = TimeSpan.FromSeconds(8)
             });
-            Logger.Error(all.Message);
+            Logger.Error(ex.Message);
         }
         _tcs?.TrySetResult(result);
     }
