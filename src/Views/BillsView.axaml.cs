@@ -210,7 +210,6 @@ public partial class BillsView : UserControl
         try
         {
             button.IsEnabled = false;
-            button.IsEnabled = false;
             try
             {
                 bool deleted = await BillActions.DeleteAsync(

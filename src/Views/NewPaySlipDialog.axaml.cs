@@ -397,7 +397,6 @@ public partial class NewPaySlipDialog : UserControl
                 NotificationType.Success);
 
 
-            Close(true);
         }
       
         catch (HttpRequestException)
