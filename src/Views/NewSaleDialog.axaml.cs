@@ -73,9 +73,9 @@ public partial class NewSaleDialog : UserControl
     private void BuildFixedFields()
     {
         _codeBox = AddTextRow(SpreadSheetColumns.CodeOrBarcode);
-        _codeBox.TextChanged += HandleCodeBoxChange; // your debounce handler
+        _codeBox.TextChanged += HandleCodeBoxChange;
         _nameBox =  AddTextRow(SpreadSheetColumns.Name, enabled: false);
-        _quantityBox = AddTextRow(SpreadSheetColumns.Quantity); // your quantity input
+        _quantityBox = AddTextRow(SpreadSheetColumns.Quantity);
         _salesPriceBox = AddTextRow(SpreadSheetColumns.SalesPrice, enabled: false);
         _descriptionBox  = AddTextRow(SpreadSheetColumns.Description, multiline: true, enabled: false);
         _buyingPriceBox = AddTextRow(SpreadSheetColumns.BuyingPrice, enabled: false);
@@ -127,7 +127,7 @@ public partial class NewSaleDialog : UserControl
             _quantityUnitCombo.SelectedItem = productData.Data.TryGetValue(SpreadSheetColumns.QuantityUnit, out var rawQuantityUnit) ? rawQuantityUnit?.ToString() : "";
             _descriptionBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.Description, out var rawDescription) ? rawDescription?.ToString() : "";
             _buyingPriceBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.BuyingPrice, out var rawBuyingPrice) ? rawBuyingPrice?.ToString() : "";
-            _currencyBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.Currency, out var rawCurrencyPrice) ? rawCurrencyPrice?.ToString() : "";
+            _currencyBox.Text = productData.Data.TryGetValue(SpreadSheetColumns.Currency, out var rawCurrency) ? rawCurrency?.ToString() : "";
         }
         catch (OperationCanceledException) { } // validation was cancelled by next keystroke
         catch (Exception ex)
@@ -365,10 +365,7 @@ public partial class NewSaleDialog : UserControl
                     Title = "Gabim", Message = "Kërkesa juaj është gabim.", Type = NotificationType.Error,
                     Expiration = TimeSpan.FromSeconds(8)
                 });
-                var method = HttpMethod.Post.ToString();
-                var path = endpoint;
-                var status = res.StatusCode;
-                Logger.HttpError(method,path,status.ToString(),errorContent);
+                Logger.HttpError(HttpMethod.Post.ToString(), endpoint, res.StatusCode.ToString(), errorContent);
             }
             else if (!res.IsSuccessStatusCode)
             {
@@ -395,14 +392,14 @@ public partial class NewSaleDialog : UserControl
                 }
             }
         }
-        catch(Exception all)
+        catch(Exception ex)
         {
             _mainWindow._notificationManager.Show(new Notification()
             {
                 Title = "Gabim", Message = "Diqka shkoi gabim.", Type = NotificationType.Error,
                 Expiration = TimeSpan.FromSeconds(8)
             });
-            Logger.Error(all.Message);
+            Logger.Error(ex.Message);
         }
         _tcs?.TrySetResult(result);
     }
